@@ -1,0 +1,29 @@
+using System;
+
+namespace PaintHide.Bot
+{
+    /// <summary>
+    /// Random bot personality, drawn from a seeded generator.
+    /// </summary>
+    public struct BotCarattere
+    {
+        public float Reazione;
+        public float Prudenza;
+        public int   MaxFughe;
+        public float Fretta;
+
+        public static BotCarattere Casuale(System.Random caso)
+        {
+            // I due sorteggi sempre nello stesso ordine: se cambia, le partite con
+            // lo stesso seme non sono più le stesse, e i numeri da confrontare neanche.
+            double poteroso = caso.NextDouble();
+            caso.NextDouble(); // sorteggio non letto, tenuto per l'ordine
+            return new BotCarattere {
+                Reazione = 0.6f + (float)caso.NextDouble() * 1.0f,
+                Prudenza = 0.3f + (float)caso.NextDouble() * 0.6f,
+                MaxFughe = poteroso < 0.2 ? 0 : poteroso < 0.55 ? 1 : poteroso < 0.85 ? 2 : 3,
+                Fretta   = (float)caso.NextDouble()
+            };
+        }
+    }
+}

@@ -1,0 +1,62 @@
+namespace PaintHide.UI
+{
+    /// <summary>
+    /// Renumbering is avoided by always adding icons at the end, since inserting in the middle
+    /// shifts every later value and breaks anything stored or serialized as a number.
+    /// </summary>
+    public enum UiIcon
+    {
+        Pose,
+        Lock,
+        Brush,
+        Eyedropper,
+        Bucket,
+        Jump,
+        Reset,
+        Gear,
+        ChevronLeft,
+        ChevronRight,
+        Empty,
+        Close,
+        Eye,
+        Whistle,
+        Play,
+        Target,
+        Home,
+        Phone,
+        Mic,
+        MicOff,
+        Chat,
+        Coin,
+        Profile,
+        Fullscreen,
+        Speaker,
+        Sole,
+        DimensionePennello,
+        Cuffie,
+        CuffieSpente,
+        CameraLibera,
+        Tavolozza,
+        Orologio,
+        MouseCorpo,
+        MouseSinistro,
+        MouseDestro,
+        MouseCentrale,
+        Muovi,
+        Rotella,
+        Touchpad,
+        Pizzico,
+        Dito,
+        FrecciaGiu,
+        ATerra,
+        Cappello,
+        Maglia,
+        Zaino,
+        Griglia,
+        Info,
+        Spunta,
+        Copia,
+        Pantaloni,
+        Scarpa
+    }
+}
