@@ -8,15 +8,15 @@ using Xunit;
 
 namespace PaintHide.Tests
 {
-    // The Mirror replacement's remote calls (woven into the game's PlayerNetwork) between this client and a lobby server process.
+    // The Mirror replacement's remote calls (woven into the game's PlayerNetwork and PlayerPaintSync) between
+    // this client, a lobby server process and a second client process.
     public class MirrorTests
     {
         [Fact]
         public void CommandsRpcsAndServerOnlyMethodsBetweenClientAndServerProcess()
         {
             using var gioco = new Gioco();
-            gioco.Server(7980, "-modo", "lobby");
-            EngineHost.SetField(PaintHideNetworkManager.Instance, "localPort", (ushort)7980);
+            gioco.Server(7778, "-modo", "lobby");   // the port "Entra nella prova sul tuo PC" joins
             Assert.True(gioco.UntilReal(() =>
             {
                 if (PlayerNetwork.Local != null && ProfileClient.HasLive) return true;
@@ -24,6 +24,8 @@ namespace PaintHide.Tests
                 return false;
             }, 40), gioco.Screen);
             PlayerNetwork io = PlayerNetwork.Local;
+            // A TargetRpc reaches its target: the clone rule this client asked for at the start.
+            Assert.True(gioco.UntilReal(() => RegoleCloni.Ricevuto >= 0, 5));
 
             // Command → SyncVar: the saved name (a "Giocatore" and three digits) sent at the start comes back from the server.
             Assert.True(gioco.UntilReal(() => io.PlayerName == PlayerNetwork.SavedName, 5));
@@ -67,6 +69,14 @@ namespace PaintHide.Tests
             // A [Server] method called on the client does not run (the role stays as the server set it).
             io.ServerSetRole(PlayerRole.Hunter, 5);
             Assert.Equal((PlayerRole.None, 0), (io.Role, io.Ammo));
+
+            // A TargetRpc reaches only its target: a second person (the console game) joins and asks
+            // for the clone rule; the answer does not come here.
+            RegoleCloni.ClientDimentica();
+            gioco.Play(0).StandardInput.WriteLine("click Entra in locale");
+            Assert.True(gioco.UntilReal(() => gioco.Output.ToString().Contains("Entrato: conn 2"), 40), gioco.Output.ToString());
+            gioco.UntilReal(() => false, 3);
+            Assert.Equal(-1, RegoleCloni.Ricevuto);
             Assert.Empty(gioco.Exceptions);
         }
     }
