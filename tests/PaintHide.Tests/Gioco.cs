@@ -112,6 +112,15 @@ namespace PaintHide.Tests
             EngineHost.Frame(1 / 30f);
         }
 
+        // "Gioca da solo con i bot": waits for this player, the three bots and the game's HUD.
+        public PlayerNetwork PlaySolo()
+        {
+            Press("Gioca da solo con i bot");
+            Xunit.Assert.True(Until(() => PlayerNetwork.Local != null && PlayerNetwork.All.Count == 4
+                                          && UnityEngine.Object.FindFirstObjectByType<PaintHide.UI.GameHud>() != null, 20), Screen);
+            return PlayerNetwork.Local;
+        }
+
         // The game as its own process (`play` with these arguments and the map list stand-in), its
         // output collected in Output; it shares the test's PAINTHIDE_DATA_DIR.
         public readonly System.Text.StringBuilder Output = new System.Text.StringBuilder();

@@ -15,14 +15,6 @@ namespace PaintHide.Tests
     // Jobs 17, 22, 24, 25 (../shared/JOBS.md) from the program's start, in the solo game with bots.
     public class JobsLobbyTests
     {
-        static PlayerNetwork Solo(Gioco gioco)
-        {
-            InputSystem.HostReset();
-            gioco.Press("Gioca da solo con i bot");
-            Assert.True(gioco.Until(() => PlayerNetwork.Local != null && Object.FindFirstObjectByType<GameHud>() != null, 20));
-            return PlayerNetwork.Local;
-        }
-
         static void Say(Gioco gioco, string text)
         {
             Keyboard.HostTap(Key.T);
@@ -37,7 +29,7 @@ namespace PaintHide.Tests
         public void Job17ChatSendsFiltersAndMutes()
         {
             using var gioco = new Gioco();
-            PlayerNetwork me = Solo(gioco);
+            PlayerNetwork me = gioco.PlaySolo();
             Say(gioco, "ciao a tutti");
             Assert.Contains(me.PlayerName + "</color>   ciao a tutti", gioco.Screen);
             Say(gioco, "sei uno stronzo");
@@ -55,7 +47,7 @@ namespace PaintHide.Tests
         public void Job22ActionBarTriggersEditsAndKeepsALayoutPerInput()
         {
             using var gioco = new Gioco();
-            PlayerNetwork me = Solo(gioco);
+            PlayerNetwork me = gioco.PlaySolo();
             ActionBar bar = Object.FindFirstObjectByType<ActionBar>();
             Assert.Equal(GameAction.PaintMode, bar[2].Action);
             EventSystem.HostClick(bar[2].gameObject);
@@ -84,7 +76,7 @@ namespace PaintHide.Tests
         public void Job24SpotsModeScoresStillHidersAndShowsTheRanking()
         {
             using var gioco = new Gioco();
-            Solo(gioco);
+            gioco.PlaySolo();
             EngineHost.SetField(GameRound.Instance, "modo", GameRound.Mode.Spots);   // the room scene's setting
             // Points come only while a hunter sees a still hider: a round where the bots found
             // everyone first scores none, so up to three rounds are played.
@@ -104,7 +96,7 @@ namespace PaintHide.Tests
         public void Job25BotHidersTakeASpotAndBotHuntersShoot()
         {
             using var gioco = new Gioco();
-            PlayerNetwork me = Solo(gioco);
+            PlayerNetwork me = gioco.PlaySolo();
             for (int i = 0; i < 6; i++)
             {
                 Assert.True(gioco.Until(() => GameRound.CurrentPhase == RoundPhase.Hiding, 60));

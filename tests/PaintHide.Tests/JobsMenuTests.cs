@@ -22,12 +22,6 @@ namespace PaintHide.Tests
     {
         static void Stop(Process p) { try { p.Kill(true); } catch (InvalidOperationException) { } p.Dispose(); }
 
-        static void PlaySolo(Gioco gioco)
-        {
-            gioco.Press("Gioca da solo con i bot");
-            Assert.True(gioco.Until(() => PlayerNetwork.Local != null && GameRound.Instance != null, 20));
-        }
-
         [Fact]
         public void Job05CancelWhileConnectingBringsTheMenuBack()
         {
@@ -64,7 +58,7 @@ namespace PaintHide.Tests
             gioco.Press("Chiudi");
             Assert.Contains("Gioca da solo con i bot", gioco.Screen);
 
-            PlaySolo(gioco);
+            gioco.PlaySolo();
             Assert.True(gioco.Until(() => ProfileClient.HasLive, 5));   // the host's own profile: the bar shows it
             gioco.Wait(0.1f);
             gioco.Press("Livello");
@@ -118,7 +112,7 @@ namespace PaintHide.Tests
                 Assert.True(gioco.Until(() => QualitaGrafica.Qualita < prima, 25, 0.06f));   // slow frames: 60 ms
                 Assert.Equal((int)QualitaGrafica.Qualita, BrowserStorage.GetInt("grafica.livello", -1));
 
-                PlaySolo(gioco);
+                gioco.PlaySolo();
                 Keyboard.HostTap(Key.Escape);
                 gioco.Wait(0.1f);
                 gioco.Press("Audio");
@@ -148,7 +142,7 @@ namespace PaintHide.Tests
         {
             using var gioco = new Gioco();
             Assert.NotNull(GameObject.Find("Statistiche"));
-            PlaySolo(gioco);
+            gioco.PlaySolo();
             Keyboard.HostTap(Key.Escape);
             gioco.Wait(0.1f);
             gioco.Press("Community");

@@ -26,8 +26,7 @@ namespace PaintHide.Tests
         static Gioco Solo()
         {
             var gioco = new Gioco();
-            gioco.Press("Gioca da solo con i bot");
-            Assert.True(gioco.Until(() => PlayerNetwork.Local != null && PlayerNetwork.All.Count == 4, 20));
+            gioco.PlaySolo();
             return gioco;
         }
 
@@ -216,9 +215,7 @@ namespace PaintHide.Tests
         {
             using var gioco = new Gioco();
             BrowserStorage.SetInt("PaintHide.CorpoIndice", 2);   // the body chosen in an earlier session
-            gioco.Press("Gioca da solo con i bot");
-            Assert.True(gioco.Until(() => PlayerNetwork.Local != null, 20));
-            PlayerNetwork io = PlayerNetwork.Local;
+            PlayerNetwork io = gioco.PlaySolo();
             gioco.Wait(0.5f);
             Assert.Equal(2, io.Body.Type);
             Tap(gioco, Key.Equals);

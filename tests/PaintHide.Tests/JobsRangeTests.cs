@@ -14,14 +14,6 @@ namespace PaintHide.Tests
     // lobby yard, walked to with the keys as a person does.
     public class JobsRangeTests
     {
-        static PlayerNetwork Solo(Gioco gioco)
-        {
-            InputSystem.HostReset();
-            gioco.Press("Gioca da solo con i bot");
-            Assert.True(gioco.Until(() => PlayerNetwork.Local != null && Object.FindFirstObjectByType<GameHud>() != null, 20));
-            return PlayerNetwork.Local;
-        }
-
         // Holds W/A/S/D (seen from the camera) towards the point until the player is within reach of it.
         static bool Walk(Gioco gioco, Vector3 meta, float reach = 0.3f, float seconds = 10)
         {
@@ -46,7 +38,7 @@ namespace PaintHide.Tests
         public void Job11RangePadTakesInTargetHitReportedReturnPadBringsBack()
         {
             using var gioco = new Gioco();
-            PlayerNetwork io = Solo(gioco);
+            PlayerNetwork io = gioco.PlaySolo();
             var messages = new List<string>();
             PracticeRange.Message += messages.Add;
             try
@@ -82,7 +74,7 @@ namespace PaintHide.Tests
         public void Job20ParkourStartBounceFinishKeepsRecord()
         {
             using var gioco = new Gioco();
-            PlayerNetwork io = Solo(gioco);
+            PlayerNetwork io = gioco.PlaySolo();
             float? finished = null;
             bool record = false;
             System.Action<float, bool> done = (s, nuovo) => { finished = s; record = nuovo; };
