@@ -151,7 +151,7 @@ namespace PaintHide.Bot
                 if ((pennellata.position - corpo[i].Base).sqrMagnitude > 0.0001f) continue;
                 Vector3 verso = corpo[i].Mondo - occhio;
                 float dove = verso.magnitude;
-                if (dove < 0.001f || !Physics.Raycast(occhio, verso / dove, out RaycastHit colpo, dove + dietro, -773, QueryTriggerInteraction.Ignore)) continue;
+                if (dove < 0.001f || !Physics.Raycast(occhio, verso / dove, out RaycastHit colpo, dove + dietro, BotGriglia.Solidi, QueryTriggerInteraction.Ignore)) continue;
                 // Qualcosa davanti al corpo non è lo sfondo che il pittore ha copiato.
                 if (colpo.distance < dove - 0.05f) continue;
                 Impara(mappa, colpo.point, colpo.normal, pennellata.color, PesoPennellata);

@@ -27,6 +27,7 @@ namespace PaintHide.Game
     /// <summary>
     /// Tipo di disegno della livrea. Si disegnano con delle form zzbase procedurali
     /// su una texture piccola e sfocata per evitare l'aliasing.
+    /// Liscio sits at zero, so a default Motivo always means no pattern.
     /// </summary>
     public enum Motivo
     {
@@ -43,22 +44,29 @@ namespace PaintHide.Game
         Vene
     }
 
+    /// <summary>La finitura disegnata su un'arma base (es. "Fiamme" su Tintura).</summary>
     public sealed class FinituraDef
     {
         public string Nome;
         public Rarita Rarita;
         public Color Colore1;
-        public Color Colore2 = Color.white;
+        public Color Colore2;
         public Motivo Motivo;
         public float Metallo;
-        public float Copertura = 0.85f;
-        public float Fitto = 14f;
+        public float Copertura = 1f;
+        /// <summary>Ripetizioni del motivo ("frequenza") lungo il corpo.</summary>
+        public float Fitto = 8f;
         public float Bagliore;
         public bool Pulsa;
-        public float Scorri;
+        /// <summary>Velocità di scorrimento del motivo (0 = fermo).</summary>
+        public float Scorri = 0f;
         public bool Arcobaleno;
     }
 
+    /// <summary>
+    /// Una livrea posseduta: arma + finitura. È ciò che un giocatore equipaggia
+    /// e ciò che l'avversario vede mentre lo insegue.
+    /// </summary>
     public sealed class SkinDef
     {
         public int Id;

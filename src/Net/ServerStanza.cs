@@ -623,7 +623,7 @@ namespace PaintHide.Net
 
         /// <summary>Il nome di una lobby come lo legge il giocatore: "lobby2" è "lobby 2".</summary>
         public static string NomeVisibile(string lobby)
-            => lobby == LobbyPrincipale ? lobby : LobbyPrincipale + " " + lobby.Substring(LobbyPrincipale.Length);
+            => lobby == LobbyPrincipale || !lobby.StartsWith(LobbyPrincipale) ? lobby : LobbyPrincipale + " " + lobby.Substring(LobbyPrincipale.Length);
 
         /// <summary>
         /// Un'impostazione del processo: prima la variabile d'ambiente, poi l'argomento a riga di comando che segue il nome dato.

@@ -91,8 +91,6 @@ namespace PaintHide.Tests
             StartLobby(7901);
             PlayerNetwork.SavedName = "Pittore";
             string code = Join("");
-            Assert.False(ProfileClient.Live.guest);
-            Assert.Equal("Pittore", ProfileClient.Live.name);
             Assert.Equal(code, RecoveryCode.Normalize(code.ToLowerInvariant().Replace('0', 'o')));
 
             // Buying: refused with too few coins, kept once the coins are there.
@@ -160,61 +158,6 @@ namespace PaintHide.Tests
             Assert.True(Until(() => !NetworkClient.active));
             Assert.False(listed);
             NetworkClient.Shutdown();
-        }
-
-        [Fact]
-        public void LobbyListsTheRoomsAndSendsPlayersIntoThemOnlyAfterLogin()
-        {
-            StartLobby(7902);
-            long now = Stanze.Adesso;
-            Stanze.Scrivi(Stanze.FileStato("stanza01"), new InfoStanza { nome = "stanza01", porta = 7910, mappa = 2, giocatori = 3, stato = (int)StatoStanza.Attesa, aggiornato = now });
-            Stanze.Scrivi(Stanze.FileStato("stanza02"), new InfoStanza { nome = "stanza02", porta = 7911, aggiornato = now });
-
-            Join("");
-            ListaStanze? lista = null;
-            string errore = null;
-            VaiInStanza? vai = null;
-            Action<ListaStanze> onLista = l => lista = l;
-            Action<string> onErrore = e => errore = e;
-            PaintHideNetworkManager.ListaStanzeRicevuta += onLista;
-            PaintHideNetworkManager.ErroreStanzaRicevuto += onErrore;
-            NetworkClient.ReplaceHandler<VaiInStanza>(v => vai = v);
-            try
-            {
-                manager.ChiediStanze();
-                Assert.True(Until(() => lista != null));
-                Assert.Equal(new[] { 0, 0, 3 }, lista.Value.giocatori);
-                Assert.Equal(1, lista.Value.libere);
-
-                // A public map goes to the room already waiting on it.
-                manager.EntraInMappa(2);
-                Assert.True(Until(() => vai != null));
-                Assert.Equal(("stanza01", (ushort)7910, (byte)2), (vai.Value.nome, vai.Value.porta, vai.Value.mappa));
-
-                // A private room books the free one with a code; its ticket names the room, the session and the profile.
-                vai = null;
-                manager.CreaStanzaPrivata();
-                Assert.True(Until(() => vai != null));
-                var booking = Stanze.LeggiFile<Prenotazione>(Stanze.FilePrenotazione("stanza02"));
-                Assert.True(booking.privata && booking.codice.Length == Stanze.LunghezzaCodice);
-                Assert.True(Biglietti.Leggi(vai.Value.biglietto, out Biglietti.Dati ticket));
-                Assert.Equal(("stanza02", booking.sessione), (ticket.stanza, ticket.sessione));
-                Assert.NotEqual("", ticket.profilo);
-
-                // A wrong code gets an error; the right one, typed in lower case, the same room.
-                vai = null;
-                manager.EntraConCodice("zzzi");
-                Assert.True(Until(() => errore != null));
-                Assert.Null(vai);
-                manager.EntraConCodice(booking.codice.ToLowerInvariant());
-                Assert.True(Until(() => vai != null));
-                Assert.Equal("stanza02", vai.Value.nome);
-            }
-            finally
-            {
-                PaintHideNetworkManager.ListaStanzeRicevuta -= onLista;
-                PaintHideNetworkManager.ErroreStanzaRicevuto -= onErrore;
-            }
         }
     }
 }

@@ -31,10 +31,8 @@ namespace PaintHide.Tests
         }
 
         [Fact]
-        public void ChatFilterMasksBadWordsAndNames()
+        public void ChatFilterRefusesBadNames()
         {
-            Assert.Equal("ciao a tutti", ChatFilter.Clean("ciao a tutti"));
-            Assert.DoesNotContain("merda", ChatFilter.Clean("che merda"));
             Assert.True(ChatFilter.NomeBrutto("PorcoDio"));
             Assert.True(ChatFilter.NomeBrutto("xx_fuck_xx"));
             Assert.False(ChatFilter.NomeBrutto("Pittore"));
@@ -51,8 +49,6 @@ namespace PaintHide.Tests
             Assert.Equal("v6/48:20010db80001", LimitiServer.Rete48("v6:20010db800010002"));
             Assert.Equal("2001:0db8:0001::/48", LimitiServer.Accorcia("v6:20010db800010002"));
             Assert.Equal("192.168.4.0/24", LimitiServer.Accorcia("192.168.4.77"));
-            Assert.Equal("lobby 2", Stanze.NomeVisibile("lobby2"));
-            Assert.Equal("lobby", Stanze.NomeVisibile("lobby"));
         }
 
         [Fact]

@@ -7,8 +7,6 @@ using UnityEngine;
 
 namespace Mirror
 {
-    public enum CoordinateSpace { Local, World }
-
     public struct TransformSnapshot
     {
         public double remoteTime;
@@ -32,36 +30,27 @@ namespace Mirror
         const int MaxSnapshots = 64;
 
         public Transform target;
-        public bool syncPosition = true;
-        public bool syncRotation = true;
-        public bool syncScale;
-        public CoordinateSpace coordinateSpace = CoordinateSpace.Local;
         public float sendInterval = 1f / 30f;
-        public float bufferTimeMultiplier = 2f;
+        // Snapshots are shown this many send intervals late, so there is one to move towards.
+        const float BufferTimeMultiplier = 2f;
 
         public readonly SortedList<double, TransformSnapshot> clientSnapshots = new SortedList<double, TransformSnapshot>();
         public readonly SortedList<double, TransformSnapshot> serverSnapshots = new SortedList<double, TransformSnapshot>();
 
         [NonSerialized] double nextSend;
         [NonSerialized] bool sentOnce;
-        [NonSerialized] Vector3 sentPosition, sentScale;
+        [NonSerialized] Vector3 sentPosition;
         [NonSerialized] Quaternion sentRotation;
 
         Transform Target => target != null ? target : target = transform;
 
-        protected Vector3 GetPosition() => coordinateSpace == CoordinateSpace.Local ? Target.localPosition : Target.position;
-        protected Quaternion GetRotation() => coordinateSpace == CoordinateSpace.Local ? Target.localRotation : Target.rotation;
-        protected Vector3 GetScale() => Target.localScale;
+        // Position and rotation in local space; the scale is not synced.
+        protected Vector3 GetPosition() => Target.localPosition;
+        protected Quaternion GetRotation() => Target.localRotation;
 
-        protected void SetPosition(Vector3 position)
-        {
-            if (coordinateSpace == CoordinateSpace.Local) Target.localPosition = position; else Target.position = position;
-        }
+        protected void SetPosition(Vector3 position) => Target.localPosition = position;
 
-        protected void SetRotation(Quaternion rotation)
-        {
-            if (coordinateSpace == CoordinateSpace.Local) Target.localRotation = rotation; else Target.rotation = rotation;
-        }
+        protected void SetRotation(Quaternion rotation) => Target.localRotation = rotation;
 
         // The side that moves the object: the server, or the owner's client for client-to-server sync.
         protected bool IsAuthority =>
@@ -76,22 +65,21 @@ namespace Mirror
             if ((isServer || IsAuthority) && NetworkTime.localTime >= nextSend)
             {
                 nextSend = NetworkTime.localTime + sendInterval;
-                if (!sentOnce || GetPosition() != sentPosition || GetRotation() != sentRotation || GetScale() != sentScale) SetDirty();
+                if (!sentOnce || GetPosition() != sentPosition || GetRotation() != sentRotation) SetDirty();
             }
         }
 
         void Interpolate(SortedList<double, TransformSnapshot> snapshots)
         {
             if (snapshots.Count == 0) return;
-            double renderTime = NetworkTime.localTime - sendInterval * bufferTimeMultiplier;
+            double renderTime = NetworkTime.localTime - sendInterval * BufferTimeMultiplier;
             while (snapshots.Count > 2 && snapshots.Values[1].localTime <= renderTime) snapshots.RemoveAt(0);
             TransformSnapshot from = snapshots.Values[0];
             TransformSnapshot to = snapshots.Count > 1 ? snapshots.Values[1] : from;
             double span = to.localTime - from.localTime;
             float t = span > 0 ? (float)Math.Clamp((renderTime - from.localTime) / span, 0, 1) : 1f;
-            if (syncPosition) SetPosition(Vector3.LerpUnclamped(from.position, to.position, t));
-            if (syncRotation) SetRotation(Quaternion.Slerp(from.rotation, to.rotation, t));
-            if (syncScale) Target.localScale = Vector3.LerpUnclamped(from.scale, to.scale, t);
+            SetPosition(Vector3.LerpUnclamped(from.position, to.position, t));
+            SetRotation(Quaternion.Slerp(from.rotation, to.rotation, t));
         }
 
         public override void OnSerialize(NetworkWriter writer, bool initialState)
@@ -99,12 +87,9 @@ namespace Mirror
             sentOnce = true;
             sentPosition = GetPosition();
             sentRotation = GetRotation();
-            sentScale = GetScale();
             writer.WriteDouble(NetworkTime.localTime);
-            writer.WriteByte((byte)((syncPosition ? 1 : 0) | (syncRotation ? 2 : 0) | (syncScale ? 4 : 0)));
-            if (syncPosition) writer.WriteVector3(sentPosition);
-            if (syncRotation) writer.WriteUInt(Compression.CompressQuaternion(sentRotation));
-            if (syncScale) writer.WriteVector3(sentScale);
+            writer.WriteVector3(sentPosition);
+            writer.WriteUInt(Compression.CompressQuaternion(sentRotation));
         }
 
         [NonSerialized] double receivedTime;
@@ -112,20 +97,17 @@ namespace Mirror
         public override void OnDeserialize(NetworkReader reader, bool initialState)
         {
             receivedTime = reader.ReadDouble();
-            byte parts = reader.ReadByte();
-            Vector3? position = (parts & 1) != 0 ? reader.ReadVector3() : (Vector3?)null;
-            Quaternion? rotation = (parts & 2) != 0 ? Compression.DecompressQuaternion(reader.ReadUInt()) : (Quaternion?)null;
-            Vector3? scale = (parts & 4) != 0 ? reader.ReadVector3() : (Vector3?)null;
+            Vector3 position = reader.ReadVector3();
+            Quaternion rotation = Compression.DecompressQuaternion(reader.ReadUInt());
             if (initialState)
             {
                 // The spawn: the object starts where the server has it.
                 ResetSnapshots();
-                if (position.HasValue) SetPosition(position.Value);
-                if (rotation.HasValue) SetRotation(rotation.Value);
-                if (scale.HasValue) Target.localScale = scale.Value;
+                SetPosition(position);
+                SetRotation(rotation);
             }
-            else if (isServer) OnClientToServerSync(position, rotation, scale);
-            else OnServerToClientSync(position, rotation, scale);
+            else if (isServer) OnClientToServerSync(position, rotation, null);
+            else OnServerToClientSync(position, rotation, null);
         }
 
         // On the server, a move from the owning client; an override may refuse it by not calling the base.
@@ -145,7 +127,7 @@ namespace Mirror
         {
             if (snapshots.ContainsKey(remoteTime)) return;
             TransformSnapshot last = snapshots.Count > 0 ? snapshots.Values[snapshots.Count - 1]
-                : new TransformSnapshot(0, 0, GetPosition(), GetRotation(), GetScale());
+                : new TransformSnapshot(0, 0, GetPosition(), GetRotation(), Target.localScale);
             if (snapshots.Count >= MaxSnapshots) snapshots.RemoveAt(0);
             snapshots.Add(remoteTime, new TransformSnapshot(remoteTime, NetworkTime.localTime,
                 position ?? last.position, rotation ?? last.rotation, scale ?? last.scale));

@@ -47,7 +47,6 @@ namespace UnityEngine.SceneManagement
 
         public static event Action<Scene, LoadSceneMode> sceneLoaded;
         public static event Action<Scene> sceneUnloaded;
-        public static event Action<Scene, Scene> activeSceneChanged;
 
         // The scene new objects go to: the first scene, made when first needed.
         internal static SceneData activeData { get { if (active == null) active = NewScene(EngineHost.FirstScene, 0); return active; } }
@@ -64,7 +63,7 @@ namespace UnityEngine.SceneManagement
         {
             loaded.Clear();
             active = ddol = null;
-            sceneLoaded = null; sceneUnloaded = null; activeSceneChanged = null;
+            sceneLoaded = null; sceneUnloaded = null;
         }
 
         internal static void LoadFirst()
@@ -78,28 +77,12 @@ namespace UnityEngine.SceneManagement
         public static int loadedSceneCount => loaded.Count;
         public static int sceneCountInBuildSettings => 1;
         public static Scene GetActiveScene() => new Scene(activeData);
-        public static bool SetActiveScene(Scene scene)
-        {
-            if (scene.data == null || !loaded.Contains(scene.data)) return false;
-            var old = activeData;
-            active = scene.data;
-            if (old != active) activeSceneChanged?.Invoke(new Scene(old), scene);
-            return true;
-        }
         public static Scene GetSceneAt(int index) => new Scene(loaded[index]);
-        public static Scene GetSceneByName(string name) => new Scene(loaded.FirstOrDefault(s => s.name == name || s.path == name));
         public static Scene GetSceneByPath(string scenePath) => new Scene(loaded.FirstOrDefault(s => s.path == scenePath));
-        public static Scene GetSceneByBuildIndex(int buildIndex) => new Scene(loaded.FirstOrDefault(s => s.buildIndex == buildIndex));
 
         // Only the first scene is in the build: it can be loaded again; any other scene is missing.
         static bool Exists(string name) => name == EngineHost.FirstScene || name == activeData.path || name == "0";
 
-        public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
-        public static void LoadScene(int sceneBuildIndex) => LoadScene(sceneBuildIndex.ToString(), LoadSceneMode.Single);
-        public static void LoadScene(string sceneName, LoadSceneMode mode)
-        {
-            if (!Missing(sceneName)) Load(mode);
-        }
         public static AsyncOperation LoadSceneAsync(string sceneName) => LoadSceneAsync(sceneName, LoadSceneMode.Single);
         public static AsyncOperation LoadSceneAsync(int sceneBuildIndex) => LoadSceneAsync(sceneBuildIndex.ToString(), LoadSceneMode.Single);
         public static AsyncOperation LoadSceneAsync(int sceneBuildIndex, LoadSceneMode mode) => LoadSceneAsync(sceneBuildIndex.ToString(), mode);
@@ -120,7 +103,6 @@ namespace UnityEngine.SceneManagement
 
         static void Load(LoadSceneMode mode)
         {
-            var old = activeData;
             if (mode == LoadSceneMode.Single)
                 foreach (var s in loaded.ToArray()) Unload(s);
             var scene = NewScene(EngineHost.FirstScene, 0);
@@ -130,7 +112,6 @@ namespace UnityEngine.SceneManagement
                 Time.LevelLoaded();
             }
             sceneLoaded?.Invoke(new Scene(scene), mode);
-            if (mode == LoadSceneMode.Single) activeSceneChanged?.Invoke(new Scene(old), new Scene(scene));
         }
 
         static void Unload(SceneData s)
@@ -143,7 +124,6 @@ namespace UnityEngine.SceneManagement
         }
 
         public static AsyncOperation UnloadSceneAsync(Scene scene) => UnloadSceneAsync(scene, UnloadSceneOptions.None);
-        public static AsyncOperation UnloadSceneAsync(string sceneName) => UnloadSceneAsync(GetSceneByName(sceneName));
         public static AsyncOperation UnloadSceneAsync(Scene scene, UnloadSceneOptions options)
         {
             if (scene.data == null || !loaded.Contains(scene.data) || loaded.Count == 1)

@@ -10,21 +10,8 @@ namespace UnityEngine
     {
         AssetBundle() { }
 
-        static AssetBundle Fail(string what) { Debug.LogError("Unable to open archive file: " + what); return null; }
-        public static AssetBundle LoadFromFile(string path) => Fail(path);
-        public static AssetBundle LoadFromFile(string path, uint crc) => Fail(path);
-        public static AssetBundleCreateRequest LoadFromFileAsync(string path) => LoadFromFileAsync(path, 0);
-        public static AssetBundleCreateRequest LoadFromFileAsync(string path, uint crc)
-        {
-            Fail(path);
-            var r = new AssetBundleCreateRequest();
-            r.Finish();
-            return r;
-        }
-        public static AssetBundle LoadFromMemory(byte[] binary) => null;
 
         public string[] GetAllScenePaths() => new string[0];
-        public T LoadAsset<T>(string name) where T : Object => null;
         public void Unload(bool unloadAllLoadedObjects) => DestroyImmediate(this);
         public AssetBundleUnloadOperation UnloadAsync(bool unloadAllLoadedObjects)
         {
@@ -33,11 +20,6 @@ namespace UnityEngine
             op.Finish();
             return op;
         }
-    }
-
-    public class AssetBundleCreateRequest : AsyncOperation
-    {
-        public AssetBundle assetBundle => null;
     }
 
     public class AssetBundleUnloadOperation : AsyncOperation

@@ -8,6 +8,7 @@ namespace UnityEngine.UI
         public float preferredWidth { get; set; } = -1f;
         public float preferredHeight { get; set; } = -1f;
         public float flexibleWidth { get; set; } = -1f;
+        public float flexibleHeight { get; set; } = -1f;
     }
 
     public abstract class LayoutGroup : EventSystems.UIBehaviour
