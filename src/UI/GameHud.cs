@@ -32,6 +32,7 @@ namespace PaintHide.UI
         HudMenu menu;
         ProfilePanel profilo;
         PaintBrushTool pennello;
+        PaginaPittura pittura;
         CloniGiocatore cloni;
         bool scriveva;
         readonly Dictionary<PlayerNetwork, Text> scritte = new Dictionary<PlayerNetwork, Text>();
@@ -76,6 +77,9 @@ namespace PaintHide.UI
             barraProfilo.ArmeriaRichiesta += () => ApriProfilo(true);
             SpotHud.Create(canvasRoot);
             CloniHud.Create(canvasRoot, player);
+            pittura = PaginaPittura.Create(canvasRoot, pennello, partita);
+            // Un clic sull'interfaccia non arriva al pennello.
+            if (pennello != null) pennello.IsPointerBlocked = punto => PointerOverUi;
             chat = ChatPanel.Create(canvasRoot, player);
             ruota = PoseWheel.Create(canvasRoot, player.Pose);
             menu = HudMenu.Create(canvasRoot, chat);
@@ -103,6 +107,7 @@ namespace PaintHide.UI
             partita.Aggiorna(GameRound.Instance, fase);
             barraProfilo.Mostra(!partita.Visibile && !ProfiloAperto);
             chat.SetPaintLayout(player.Modes != null && player.Modes.Mode == PlayerMode.Paint);
+            pittura.Mostra(player.Modes != null && player.Modes.Mode == PlayerMode.Paint);
             Tasti();
             GameInput.Blocked = chat.IsTyping || menu.IsOpen || ProfiloAperto || ruota.IsOpen || FinePartita.Aperta;
             azioni.RefreshStates(Attiva, GameActions.Label);

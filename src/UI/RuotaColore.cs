@@ -33,7 +33,7 @@ namespace PaintHide.UI
 
         public static RuotaColore Create(string name, Transform parent)
         {
-            Image image = UiFactory.CreateImage(name, parent, WheelSprite, Color.white);
+            Image image = UiFactory.CreateImage(name, parent, WheelSprite, Color.white, raycast: true);
             RuotaColore wheel = image.gameObject.AddComponent<RuotaColore>();
             wheel.image = image;
             Image marker = UiFactory.CreateImage("Segno", image.transform, UiSprites.Ring, new Color(0f, 0f, 0f, 0.85f), raycast: false);

@@ -4,7 +4,9 @@ using PaintHide.Core;
 using PaintHide.Game;
 using PaintHide.Net;
 using PaintHide.Player;
+using PaintHide.UI;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
 using Xunit;
 
@@ -56,9 +58,9 @@ namespace PaintHide.Tests
             gioco.Wait(0.1f);
         }
 
-        static void Click(Gioco gioco, int button = 0)
+        static void Click(Gioco gioco, int button = 0, Vector2? at = null)
         {
-            Mouse.HostMove(new Vector2(Screen.width / 2f, Screen.height / 2f));
+            Mouse.HostMove(at ?? new Vector2(Screen.width / 2f, Screen.height / 2f));
             Mouse.HostButton(button, true);
             gioco.Wait(0.1f);
             Mouse.HostButton(button, false);
@@ -96,9 +98,7 @@ namespace PaintHide.Tests
             Assert.True(pennello.Size > prima);
             gioco.Press("Contagocce");
             Assert.True(pennello.EyedropperArmed);
-            Mouse.HostButton(0, true);
-            gioco.Wait(0.1f);
-            Mouse.HostButton(0, false);
+            Click(gioco);
             Assert.True(gioco.Until(() => !pennello.EyedropperArmed && !pennello.IsPicking, 1));
             Assert.NotEqual(Color.blue, pennello.BrushColor);
 
@@ -107,6 +107,33 @@ namespace PaintHide.Tests
             Assert.True(gioco.Until(() => io.PaintSync.VersioneStoria == 2, 2));
             Tap(gioco, Key.E);
             Assert.Equal(PlayerMode.Explore, io.Modes.Mode);
+            Assert.Empty(gioco.Exceptions);
+        }
+
+        // A point of a UI piece on the screen, as fractions of its rectangle from the bottom left.
+        static Vector2 Punto(Component pezzo, float x, float y)
+        {
+            var r = (RectTransform)pezzo.transform;
+            return EventSystem.HostScreenPoint(pezzo.gameObject) + new Vector2(x - 0.5f, y - 0.5f) * r.rect.size * r.lossyScale.x;
+        }
+
+        [Fact]
+        public void Job09HiderPicksColourOnThePaintPageAndFills()
+        {
+            using var gioco = Partita(PlayerRole.Hider, RoundPhase.Hiding);
+            PlayerNetwork io = PlayerNetwork.Local;
+            Tap(gioco, Key.E);
+            Assert.Equal(PlayerMode.Paint, io.Modes.Mode);
+            // The eyedropper stays armed: a press on the page does not reach the brush.
+            Tap(gioco, Key.I);
+            // On the wheel 80% of the way right from its centre: red at saturation 0.8; brightness 3/4.
+            Click(gioco, 0, Punto(Object.FindAnyObjectByType<RuotaColore>(), 0.9f, 0.5f));
+            Click(gioco, 0, Punto(Object.FindObjectsByType<BarraColore>(FindObjectsSortMode.None).Single(b => b.name == "Luminosità"), 0.5f, 0.75f));
+            Assert.True(io.BrushTool.EyedropperArmed);
+            gioco.Press("Riempi");
+            Assert.True(gioco.Until(() => io.PaintSync.Storia.Count == 1, 2));
+            Color32 atteso = Color.HSVToRGB(0f, 0.8f, 0.75f), dato = io.PaintSync.Storia[0].color;
+            Assert.True(Mathf.Abs(atteso.r - dato.r) <= 3 && Mathf.Abs(atteso.g - dato.g) <= 3 && Mathf.Abs(atteso.b - dato.b) <= 3, atteso + " " + dato);
             Assert.Empty(gioco.Exceptions);
         }
 
