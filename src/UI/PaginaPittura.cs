@@ -44,8 +44,8 @@ namespace PaintHide.UI
 
         // La scelta in HSV: la tinta resta anche quando luminosità o saturazione vanno a zero.
         float tinta, saturazione, luminosita;
-        // Quel che le barre mostrano ora: i gradienti si rifanno solo quando cambia.
-        Color coloreMostrato = new Color(-1f, 0f, 0f);
+        // Quel che ruota e barre mostrano ora: si toccano (e i gradienti si rifanno) solo quando cambia.
+        Vector3 mostrato = new Vector3(-1f, 0f, 0f);
         float sinistra = -1f;
         bool touch;
 
@@ -198,12 +198,12 @@ namespace PaintHide.UI
                 ruvido = pennello.LiveRoughness;
             }
 
-            ruota.Set(h, s);
-            luce.Value = v;
             Color colore = Color.HSVToRGB(h, s, v);
-            if (colore != coloreMostrato)
+            if (new Vector3(h, s, v) != mostrato)
             {
-                coloreMostrato = colore;
+                mostrato = new Vector3(h, s, v);
+                ruota.Set(h, s);
+                luce.Value = v;
                 luce.SetGradient(t => Color.HSVToRGB(h, s, t));
                 durezza.SetGradient(t => Color.Lerp(CampoNumerico.FieldColor, colore, t));
                 metallo.SetGradient(t => Color.Lerp(colore, Acciaio, t * 0.7f));
@@ -226,7 +226,7 @@ namespace PaintHide.UI
 
         static void Riporta(BarraColore barra, CampoNumerico campo, float valore, Func<float, float> numero)
         {
-            barra.Value = valore;
+            if (!Mathf.Approximately(barra.Value, valore)) barra.Value = valore;
             campo.Value = numero(barra.TryGetHover(out float sopra) ? sopra : valore);
         }
 
