@@ -1,5 +1,7 @@
 using System;
+using System.Diagnostics;
 using System.IO;
+using System.Threading;
 using Mirror;
 using PaintHide.Core;
 using PaintHide.Game;
@@ -47,15 +49,60 @@ namespace PaintHide.Tests
             gioco.Press("Community");
         }
 
+        // The site's front: nginx with the shipped configuration, in a folder of its own with a certificate for localhost made there.
+        static Process Front(Gioco gioco, string folder)
+        {
+            Directory.CreateDirectory(folder);
+            File.CreateSymbolicLink(Path.Combine(folder, "nginx.conf"), Path.Combine(Gioco.Root, "stubs/Fronte/nginx.conf"));
+            var openssl = new ProcessStartInfo("openssl") { RedirectStandardError = true };
+            foreach (string a in new[] { "req", "-x509", "-newkey", "rsa:2048", "-nodes", "-days", "1", "-subj", "/CN=localhost",
+                         "-addext", "subjectAltName=DNS:localhost", "-keyout", "localhost.key", "-out", "localhost.crt" }) openssl.ArgumentList.Add(a);
+            openssl.WorkingDirectory = folder;
+            using (Process made = Process.Start(openssl)) { made.StandardError.ReadToEnd(); made.WaitForExit(); }
+            var nginx = new ProcessStartInfo("nginx") { RedirectStandardError = true };
+            foreach (string a in new[] { "-p", folder, "-c", "nginx.conf", "-g", "daemon off;" }) nginx.ArgumentList.Add(a);
+            return Process.Start(nginx);
+        }
+
         [Fact]
-        public void Job03PlayOnlineWithoutTheNetworkSaysTheServerIsUnreachable()
+        public void Job03PlayOnlineGoesThroughTheFrontToTheLobbyAndToARoomByItsPath()
         {
             using var gioco = new Gioco();
-            gioco.Press("Gioca online");
-            Assert.True(gioco.UntilReal(() => gioco.Screen.Contains("Server non raggiungibile"), 20), gioco.Screen);
-            Assert.False(NetworkClient.active);
-            Assert.Contains("Gioca da solo con i bot", gioco.Screen);
-            Assert.Empty(gioco.Exceptions);
+            // The ports the front forwards to: "/" the lobby, "/stanza01" the room.
+            Servers(gioco, 7778, 7790);
+            string folder = Path.Combine(gioco.Home, "fronte");
+            using Process front = Front(gioco, folder);
+            try
+            {
+                // The player's program, trusting the front's certificate (read when the process starts).
+                Environment.SetEnvironmentVariable("SSL_CERT_FILE", Path.Combine(folder, "localhost.crt"));
+                Process client;
+                try { client = gioco.Play(0, "-server", "localhost"); }
+                finally { Environment.SetEnvironmentVariable("SSL_CERT_FILE", null); }
+                Assert.True(gioco.UntilReal(() => File.Exists(Stanze.FileLobby("lobby")) && File.Exists(Stanze.FileStato("stanza01")), 40), gioco.Output.ToString());
+                Assert.False(front.HasExited, front.HasExited ? front.StandardError.ReadToEnd() : "");
+                client.StandardInput.WriteLine("wait 1");
+                client.StandardInput.WriteLine("click Gioca online");
+                // wss://localhost:443/ reaches the lobby through the front, which logs the player in: the profile's bar shows.
+                Assert.True(gioco.UntilReal(() =>
+                {
+                    client.StandardInput.WriteLine("screen");
+                    Thread.Sleep(500);
+                    return gioco.Output.ToString().Contains("[button Liv. 1]");
+                }, 30), gioco.Output.ToString());
+                // From the hub to a room: the lobby books stanza01, and the client goes to wss://localhost:443/stanza01.
+                client.StandardInput.WriteLine("key Escape");
+                client.StandardInput.WriteLine("click Community");
+                client.StandardInput.WriteLine("wait 3");
+                client.StandardInput.WriteLine("click Mappa 0");
+                Assert.True(gioco.UntilReal(() => Room.giocatori == 1, 30), gioco.Output.ToString());
+                // The front logs a WebSocket once it closes.
+                client.StandardInput.WriteLine("quit");
+                string log = Path.Combine(folder, "access.log");
+                Assert.True(gioco.UntilReal(() => File.ReadAllText(log).Contains("\"GET /stanza01 HTTP/1.1\" 101"), 10), File.ReadAllText(log));
+                Assert.Contains("\"GET / HTTP/1.1\" 101", File.ReadAllText(log));
+            }
+            finally { front.Kill(true); front.WaitForExit(); }
         }
 
         [Fact]
