@@ -76,6 +76,10 @@ namespace PaintHide.UI
             barraProfilo.ArmeriaRichiesta += () => ApriProfilo(true);
             SpotHud.Create(canvasRoot);
             CloniHud.Create(canvasRoot, player);
+            // Sotto la barra della partita le righe; il tiro e l'arma attorno alla mira.
+            RigheAvvisi.Create(canvasRoot, player, partita);
+            AvvisoPoligono.Create(canvasRoot);
+            BarraArma.Create(canvasRoot, player);
             chat = ChatPanel.Create(canvasRoot, player);
             ruota = PoseWheel.Create(canvasRoot, player.Pose);
             menu = HudMenu.Create(canvasRoot, chat);

@@ -190,7 +190,7 @@ namespace PaintHide.Tests
                 Assert.False(ProfileClient.HasAny);
                 // Back in with a new profile, then standing still: a warning, then the lobby closes the connection.
                 Join(gioco, InHub);
-                Assert.True(gioco.UntilReal(() => PaintHideNetworkManager.ConsumaAvviso().Contains("Sei fermo da un po'"), 40));
+                Assert.True(gioco.UntilReal(() => gioco.Screen.Contains("Sei fermo da un po'"), 40), gioco.Screen);
                 Assert.True(gioco.UntilReal(() => gioco.Screen.Contains("Sei stato fermo troppo a lungo"), 15), gioco.Screen);
                 Assert.False(NetworkClient.active);
                 Assert.Empty(gioco.Exceptions);

@@ -117,11 +117,15 @@ namespace PaintHide.Tests
             PlayerNetwork io = PlayerNetwork.Local;
             int colpi = io.Ammo;
             Assert.True(colpi > 0 && io.HoldsGun);
+            int munizioni = GameRound.Instance.Settings.ammo;
+            Assert.Contains($"{colpi}/{munizioni}", gioco.Screen.Split('\n'));
             // The first click captures the mouse, the next one fires (HunterGun): into the sky, a miss.
             Click(gioco);
             Mouse.HostDelta(new Vector2(0, 400));
             Click(gioco);
             Assert.True(gioco.Until(() => io.Ammo < colpi, 5));
+            gioco.Wait(0.1f);
+            Assert.Contains($"{io.Ammo}/{munizioni}", gioco.Screen.Split('\n'));
 
             // A shot at a hider, as HunterGun sends it (PlayerNetwork.Shoot): GameRound.ServerShoot finds them.
             PlayerNetwork nascosto = PlayerNetwork.All.Where(p => p.IsHider)

@@ -61,6 +61,7 @@ namespace PaintHide.Tests
                 Mouse.HostButton(0, true); gioco.Wait(0.1f); Mouse.HostButton(0, false);
                 Assert.True(gioco.Until(() => messages.Count > 0, 1));
                 Assert.Equal($"Colpito il bersaglio a {target.GetComponent<PracticeTarget>().Distance:0} m!", messages[0]);
+                Assert.Contains(messages[0], gioco.Screen);
 
                 Assert.True(Walk(gioco, Centre("Pedana ritorno")));
                 Assert.True(gioco.Until(() => !io.Practicing && !ColpiProva.IoAlPoligono(), 2));
@@ -90,6 +91,8 @@ namespace PaintHide.Tests
                 Assert.True(Walk(gioco, Centre("Torre TRAGUARDO"), 0.3f, 3));
                 Assert.True(gioco.Until(() => finished != null, 2));
                 Assert.True(record);
+                gioco.Wait(0.1f);
+                Assert.Contains("Finito in " + ParkourCourse.FormatSeconds(finished.Value), gioco.Screen);
                 Assert.Equal(finished.Value, ParkourCourse.Record);
                 Assert.Equal(finished.Value, BrowserStorage.GetFloat("PaintHide.Parkour.Record", 0f));
                 Assert.Empty(gioco.Exceptions);
