@@ -80,6 +80,10 @@ namespace PaintHide.UI
             pittura = PaginaPittura.Create(canvasRoot, pennello, partita);
             // Un clic sull'interfaccia non arriva al pennello.
             if (pennello != null) pennello.IsPointerBlocked = punto => PointerOverUi;
+            // Sotto la barra della partita le righe; il tiro e l'arma attorno alla mira.
+            RigheAvvisi.Create(canvasRoot, player, partita);
+            AvvisoPoligono.Create(canvasRoot);
+            BarraArma.Create(canvasRoot, player);
             chat = ChatPanel.Create(canvasRoot, player);
             ruota = PoseWheel.Create(canvasRoot, player.Pose);
             menu = HudMenu.Create(canvasRoot, chat);
