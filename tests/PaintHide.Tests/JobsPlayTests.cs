@@ -3,6 +3,7 @@ using System.Reflection;
 using PaintHide.Core;
 using PaintHide.Game;
 using PaintHide.Net;
+using PaintHide.Paint;
 using PaintHide.Player;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -66,26 +67,37 @@ namespace PaintHide.Tests
         }
 
         [Fact]
-        public void Job09HiderPaintsOwnCharacterSeenByServer()
+        public void Job09HiderPaintsOwnCharacterSeenByOthers()
         {
             using var gioco = Partita(PlayerRole.Hider, RoundPhase.Hiding);
             PlayerNetwork io = PlayerNetwork.Local;
             var pennello = io.BrushTool;
+            var corpo = io.GetComponent<PaintableCharacter>();
             gioco.Press("Dipingi");
             Assert.Equal(PlayerMode.Paint, io.Modes.Mode);
             Assert.True(pennello.ToolsActive);
 
-            // Headless (graphicsDeviceType Null) the body is not paintable: a stroke finds no hit,
-            // the fill still goes out as a stroke and reaches the server's history.
-            Mouse.HostMove(new Vector2(Screen.width / 2f, Screen.height / 2f));
-            Mouse.HostButton(0, true);
-            gioco.Wait(0.3f);
-            Mouse.HostButton(0, false);
-            Assert.Empty(io.PaintSync.Storia);
+            // A stroke: press on the body where the screen shows it and drag down over it. It paints the
+            // body and reaches the server's paint history, what the other players get (RpcStrokes, and
+            // SendHistoryTo for who joins later).
             pennello.BrushColor = Color.blue;
+            Bounds sagoma = corpo.TargetRenderer.bounds;
+            Vector2 da = Camera.main.WorldToScreenPoint(sagoma.center + Vector3.up * sagoma.extents.y * 0.4f);
+            Vector2 a = Camera.main.WorldToScreenPoint(sagoma.center - Vector3.up * sagoma.extents.y * 0.4f);
+            Mouse.HostMove(da);
+            gioco.Wait(0.1f);
+            Mouse.HostButton(0, true);
+            for (int i = 1; i <= 10; i++) { Mouse.HostMove(Vector2.Lerp(da, a, i / 10f)); gioco.Wait(1 / 30f); }
+            Mouse.HostButton(0, false);
+            Assert.True(gioco.Until(() => io.PaintSync.Storia.Count > 1, 2));
+            Assert.All(io.PaintSync.Storia, s => Assert.True(s.radius < PaintableCharacter.FillRadius && s.color.Equals((Color32)Color.blue)));
+            Assert.NotNull(corpo.PaintTexture);
+
+            // Riempi: one fill takes the place of the history.
             gioco.Press("Riempi");
             Assert.True(gioco.Until(() => io.PaintSync.Storia.Count == 1, 2));
             Assert.Equal((Color32)Color.blue, io.PaintSync.Storia[0].color);
+            int versione = io.PaintSync.VersioneStoria;
 
             // Size: Shift + wheel; eyedropper: the HUD button, then a click takes a colour.
             float prima = pennello.Size;
@@ -104,7 +116,7 @@ namespace PaintHide.Tests
 
             // F fills again, key E leaves the paint mode.
             Tap(gioco, Key.F);
-            Assert.True(gioco.Until(() => io.PaintSync.VersioneStoria == 2, 2));
+            Assert.True(gioco.Until(() => io.PaintSync.VersioneStoria == versione + 1, 2));
             Tap(gioco, Key.E);
             Assert.Equal(PlayerMode.Explore, io.Modes.Mode);
             Assert.Empty(gioco.Exceptions);

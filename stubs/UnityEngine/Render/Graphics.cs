@@ -49,24 +49,29 @@ namespace UnityEngine.Rendering
         public static implicit operator RenderTargetIdentifier(Texture tex) => new RenderTargetIdentifier(tex);
     }
 
-    // Nothing is drawn, so a read-back ends at once, with an error and no data.
+    // Nothing is drawn, so a read-back ends at once with what the undrawn target holds: zero bytes,
+    // as many as the region holds. Without a device (-batchmode) it ends with an error and no data.
     public struct AsyncGPUReadbackRequest
     {
+        internal int size;
         public bool done => true;
-        public bool hasError => true;
-        public NativeArray<T> GetData<T>(int layer = 0) where T : struct => throw new InvalidOperationException("Cannot access the data as it is not available");
+        public bool hasError => SystemInfo.graphicsDeviceType == GraphicsDeviceType.Null;
+        public NativeArray<T> GetData<T>(int layer = 0) where T : struct
+            => hasError ? throw new InvalidOperationException("Cannot access the data as it is not available")
+                        : new NativeArray<T>(new T[size / System.Runtime.InteropServices.Marshal.SizeOf<T>()]);
     }
 
     public static class AsyncGPUReadback
     {
-        static AsyncGPUReadbackRequest Answer(Action<AsyncGPUReadbackRequest> callback)
+        // Four bytes a pixel: RGBA32, the format the callers ask for.
+        static AsyncGPUReadbackRequest Answer(int pixels, Action<AsyncGPUReadbackRequest> callback)
         {
-            var r = new AsyncGPUReadbackRequest();
+            var r = new AsyncGPUReadbackRequest { size = pixels * 4 };
             callback?.Invoke(r);
             return r;
         }
-        public static AsyncGPUReadbackRequest Request(Texture src, int mipIndex, TextureFormat dstFormat, Action<AsyncGPUReadbackRequest> callback = null) => Answer(callback);
-        public static AsyncGPUReadbackRequest Request(Texture src, int mipIndex, int x, int width, int y, int height, int z, int depth, TextureFormat dstFormat, Action<AsyncGPUReadbackRequest> callback = null) => Answer(callback);
+        public static AsyncGPUReadbackRequest Request(Texture src, int mipIndex, TextureFormat dstFormat, Action<AsyncGPUReadbackRequest> callback = null) => Answer(src.width * src.height, callback);
+        public static AsyncGPUReadbackRequest Request(Texture src, int mipIndex, int x, int width, int y, int height, int z, int depth, TextureFormat dstFormat, Action<AsyncGPUReadbackRequest> callback = null) => Answer(width * height * depth, callback);
     }
 }
 
@@ -94,10 +99,11 @@ namespace UnityEngine
 
     public static class SystemInfo
     {
-        public static GraphicsDeviceType graphicsDeviceType => GraphicsDeviceType.Null;
+        // The Linux player's device; in -batchmode the engine makes none, as on the dedicated servers.
+        public static GraphicsDeviceType graphicsDeviceType => Application.isBatchMode ? GraphicsDeviceType.Null : GraphicsDeviceType.Vulkan;
         public static string graphicsDeviceName => "Null Device";
         public static string graphicsDeviceVersion => "NULL 1.0 [1.0]";
-        public static bool supportsAsyncGPUReadback => false;
+        public static bool supportsAsyncGPUReadback => graphicsDeviceType != GraphicsDeviceType.Null;
         public static bool supportsComputeShaders => false;
         public static CopyTextureSupport copyTextureSupport => CopyTextureSupport.None;
         public static int systemMemorySize => (int)(GC.GetGCMemoryInfo().TotalAvailableMemoryBytes / (1024 * 1024));

@@ -116,9 +116,14 @@ namespace UnityEngine
             return true;
         }
 
-        // Nothing is ever rendered, so there is nothing to read back.
-        public void ReadPixels(Rect source, int destX, int destY) { }
-        public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps) { }
+        // Nothing is ever rendered: the pixels read are what the undrawn target holds (all zero).
+        public void ReadPixels(Rect source, int destX, int destY) => ReadPixels(source, destX, destY, true);
+        public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps)
+        {
+            for (int y = 0; y < (int)source.height; y++)
+                for (int x = 0; x < (int)source.width; x++)
+                    SetPixel(destX + x, destY + y, default(Color32));
+        }
 
         // A JPEG encoder has no caller on this player (only the browser test harness asks for one).
         public byte[] EncodeToJPG(int quality) => new byte[0];
