@@ -79,16 +79,31 @@ namespace PaintHide.UI
             chat = ChatPanel.Create(canvasRoot, player);
             ruota = PoseWheel.Create(canvasRoot, player.Pose);
             menu = HudMenu.Create(canvasRoot, chat);
+            menu.ImpostazioniRichieste += () => ApriImpostazioni(-1);
             FinePartita.Create(canvasRoot, player, menu);
             comandi.BringOverlayToFront();
         }
 
         void ApriProfilo(bool armeria)
         {
-            if (profilo == null) profilo = ProfilePanel.Create(root, player);
+            if (profilo == null) { profilo = ProfilePanel.Create(root, player); profilo.ModificaPulsantiRichiesta += ModificaPulsanti; }
             menu.CloseMenu();
             Libera();
             profilo.Open(armeria);
+        }
+
+        /// <summary>La scheda delle impostazioni del profilo, sulla categoria data (-1: quella di prima).</summary>
+        void ApriImpostazioni(int categoria)
+        {
+            ApriProfilo(false);
+            profilo.OpenImpostazioni(categoria);
+        }
+
+        /// <summary>Dalla riga delle impostazioni: la barra dei comandi passa in modifica.</summary>
+        void ModificaPulsanti()
+        {
+            profilo.Close();
+            azioni.EditMode = true;
         }
 
         static void Libera()

@@ -127,6 +127,23 @@ namespace PaintHide.Tests
         }
 
         [Fact]
+        public void Job21SettingsTabFromTheMenuStepsTheShadowsAndSavesThem()
+        {
+            using var gioco = new Gioco();
+            gioco.Press("Profilo");
+            gioco.Press("Impostazioni");
+            string prima = QualitaGrafica.EtichettaOmbre;
+            Assert.Contains(prima, gioco.Screen);
+            gioco.Press("Ombre:");
+            Assert.NotEqual(prima, QualitaGrafica.EtichettaOmbre);
+            Assert.Contains(QualitaGrafica.EtichettaOmbre, gioco.Screen);
+            Assert.Contains("Qualità: Personalizzata", gioco.Screen);
+            Assert.Equal(QualitaGrafica.Livello.Personalizzata, QualitaGrafica.Qualita);
+            Assert.Equal((int)QualitaGrafica.OmbreScelte, BrowserStorage.GetInt("grafica.ombre", -1));
+            Assert.Empty(gioco.Exceptions);
+        }
+
+        [Fact]
         public void Job28AppSelfTestPlaysASoloRoundAndReportsEachStep()
         {
             using var gioco = new Gioco();

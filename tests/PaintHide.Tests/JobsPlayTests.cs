@@ -229,5 +229,23 @@ namespace PaintHide.Tests
             Assert.Equal(2, io.Body.Type);
             Assert.Empty(gioco.Exceptions);
         }
+
+        [Fact]
+        public void Job15BodyTypeChosenInTheSettingsTabHoldsOnTheServer()
+        {
+            using var gioco = Solo();
+            PlayerNetwork io = PlayerNetwork.Local;
+            Tap(gioco, Key.Escape);
+            gioco.Press("Impostazioni");
+            gioco.Press("Corpo");
+            gioco.Press("Cubo");
+            Assert.Equal(2, io.Body.Type);
+            Assert.Equal(2, PlayerBody.SavedType);
+            // Outside the lobby the server's body type wins: the choice stays only if the server holds it.
+            Assert.True(gioco.Until(() => GameRound.CurrentPhase == RoundPhase.Hiding, 60));
+            gioco.Wait(0.5f);
+            Assert.Equal(2, io.Body.Type);
+            Assert.Empty(gioco.Exceptions);
+        }
     }
 }
