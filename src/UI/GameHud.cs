@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using PaintHide.Core;
 using PaintHide.Game;
@@ -102,8 +103,12 @@ namespace PaintHide.UI
         /// <summary>Dalla riga delle impostazioni: la barra dei comandi passa in modifica.</summary>
         void ModificaPulsanti()
         {
+            categoriaPulsanti = profilo.CategoriaAperta;
             profilo.Close();
             azioni.EditMode = true;
+            if (editor == null) CostruisciEditor();
+            editor.SetActive(true);
+            Scegli(null);
         }
 
         static void Libera()
@@ -120,6 +125,7 @@ namespace PaintHide.UI
             chat.SetPaintLayout(player.Modes != null && player.Modes.Mode == PlayerMode.Paint);
             Tasti();
             GameInput.Blocked = chat.IsTyping || menu.IsOpen || ProfiloAperto || ruota.IsOpen || FinePartita.Aperta;
+            Barra();
             azioni.RefreshStates(Attiva, GameActions.Label);
         }
 
@@ -136,6 +142,7 @@ namespace PaintHide.UI
                 if (ruota.IsOpen) ruota.Close(false);
                 else if (ProfiloAperto) profilo.Close();
                 else if (menu.IsOpen) menu.CloseMenu();
+                else if (azioni.EditMode) FineModifica();
                 else if (!FinePartita.Aperta) { Libera(); menu.OpenMenu(); }
                 return;
             }
@@ -143,6 +150,7 @@ namespace PaintHide.UI
             if (libero && !ruota.IsOpen && tastiera[Key.T].wasPressedThisFrame) chat.Open();
             else if (libero && !ruota.IsOpen && tastiera[Key.X].wasPressedThisFrame) ruota.Open(true);
             else if (ruota.IsOpen && ruota.HoldMode && tastiera[Key.X].wasReleasedThisFrame) ruota.Close(true);
+            if (libero && !ruota.IsOpen) TastiBarra(tastiera);
         }
 
         /// <summary>Un pulsante della barra comandi: fa quel che fa il suo tasto.</summary>
@@ -220,6 +228,198 @@ namespace PaintHide.UI
                 Destroy(scritte[uscito].gameObject);
                 scritte.Remove(uscito);
             }
+        }
+
+        // ---- La barra dei comandi: i tasti 1–6, la modifica e gli aiuti -----------------------
+
+        /// <summary>Le azioni che si accendono e si spengono (quelle di <see cref="Attiva"/>).</summary>
+        static readonly GameAction[] DueStati = { GameAction.PoseWheel, GameAction.Freeze, GameAction.PaintMode, GameAction.Eyedropper, GameAction.CameraView, GameAction.ATerra };
+
+        GameObject editor;
+        Text editorNota;
+        UiSlider grandezza;
+        ActionSlot scelto;
+        int categoriaPulsanti = -1;
+        RectTransform legenda;
+        string legendaMostrata;
+        readonly List<AiutoPulsante> aiutiPulsanti = new List<AiutoPulsante>();
+
+        /// <summary>Gli aiuti attaccati a un pulsante della barra: il fumetto col tasto e il tasto disegnato sopra.</summary>
+        sealed class AiutoPulsante
+        {
+            public Suggerimento Fumetto;
+            public GameAction Azione;
+            public RectTransform Tasto;
+            public Interruttore Interruttore;
+        }
+
+        /// <summary>I tasti da 1 a 6 fanno quel che fanno i pulsanti della barra.</summary>
+        void TastiBarra(Keyboard tastiera)
+        {
+            for (int i = 0; i < azioni.Count; i++)
+                if (tastiera[Key.Digit1 + i].wasPressedThisFrame) azioni.Trigger(i);
+        }
+
+        /// <summary>A ogni fotogramma: la barra si vede coi pulsanti accesi (o in modifica), gli aiuti con gli aiuti accesi.</summary>
+        void Barra()
+        {
+            if (azioni.EditMode) GameInput.Blocked = true;
+            bool pulsanti = HudLayoutStore.ButtonsVisible || azioni.EditMode;
+            if (azioni.gameObject.activeSelf != pulsanti) azioni.gameObject.SetActive(pulsanti);
+            bool aiuti = HudLayoutStore.HintsVisible && !azioni.EditMode;
+            // I tasti sono solo del computer.
+            for (int i = 0; i < azioni.Count; i++) AiutaPulsante(i, aiuti && !GameInput.TouchMode);
+            Legenda(aiuti);
+        }
+
+        void AiutaPulsante(int i, bool mostra)
+        {
+            ActionSlot slot = azioni[i];
+            if (aiutiPulsanti.Count <= i) aiutiPulsanti.Add(new AiutoPulsante { Fumetto = Suggerimento.Aggiungi(slot.Button, ""), Azione = (GameAction)(-1) });
+            AiutoPulsante aiuto = aiutiPulsanti[i];
+            string tasto = GameActions.KeyHint(slot.Action);
+            if (aiuto.Azione != slot.Action)
+            {
+                aiuto.Azione = slot.Action;
+                if (aiuto.Tasto != null) Destroy(aiuto.Tasto.gameObject);
+                aiuto.Tasto = TastoSopra(slot, tasto, out aiuto.Interruttore);
+                if (aiuto.Interruttore != null) aiuto.Interruttore.Clicked += () => azioni.Trigger(i);
+            }
+            aiuto.Fumetto.Testo = mostra && tasto.Length > 0 ? GameActions.Label(slot.Action) + " (" + tasto + ")" : "";
+            if (aiuto.Tasto != null && aiuto.Tasto.gameObject.activeSelf != mostra) aiuto.Tasto.gameObject.SetActive(mostra);
+            if (aiuto.Interruttore != null) aiuto.Interruttore.Acceso = Attiva(slot.Action);
+        }
+
+        /// <summary>
+        /// Sopra al pulsante il suo tasto, quando è uno solo: un interruttore col tasto sul pomello per le azioni
+        /// che si accendono e si spengono, altrimenti il tasto disegnato. Le frasi («tieni premuto X») restano nel fumetto.
+        /// </summary>
+        static RectTransform TastoSopra(ActionSlot slot, string tasto, out Interruttore interruttore)
+        {
+            interruttore = null;
+            if (tasto.Length == 0 || tasto.IndexOf(' ') >= 0) return null;
+            RectTransform sopra = UiFactory.CreateRect("Tasto", slot.Rect);
+            float largo;
+            if (Array.IndexOf(DueStati, slot.Action) >= 0)
+            {
+                interruttore = Interruttore.Create(sopra, tasto);
+                largo = Interruttore.Larghezza;
+            }
+            else largo = IconeTasti.Combinazione(sopra, 0f, 0f, Glifo.Tasto(tasto));
+            UiFactory.Place(sopra, new Vector2(0.5f, 1f), new Vector2(0.5f, 0f), new Vector2(0f, 6f), new Vector2(largo, IconeTasti.Altezza));
+            return sopra;
+        }
+
+        /// <summary>La legenda dei comandi che non stanno sulla barra: i tasti e i gesti disegnati, e cosa fanno.</summary>
+        void Legenda(bool mostra)
+        {
+            bool tocco = GameInput.TouchMode;
+            bool pittura = player.Modes != null && player.Modes.Mode == PlayerMode.Paint;
+            string chiave = mostra ? tocco + "/" + pittura + "/" + GameInput.TouchpadVisto + "/" + player.IsHunter : "";
+            if (chiave == legendaMostrata) return;
+            legendaMostrata = chiave;
+            if (legenda != null) Destroy(legenda.gameObject);
+            legenda = null;
+            if (!mostra) return;
+            legenda = UiFactory.CreateRect("Aiuti", root);
+            // Sopra ai nomi e sotto a tutto il resto.
+            legenda.SetSiblingIndex(nomi.GetSiblingIndex() + 1);
+            UiFactory.Place(legenda, new Vector2(0f, 0.5f), new Vector2(0f, 1f), new Vector2(20f, -50f), new Vector2(360f, 220f));
+            float y = 0f;
+            foreach (var (glifi, testo) in RigheLegenda(tocco, pittura))
+            {
+                float largo = IconeTasti.Combinazione(legenda, 0f, y, glifi);
+                Text scritta = UiFactory.CreateText("Aiuto", legenda, testo, 16, UiTheme.Text, TextAnchor.MiddleLeft, FontStyle.Bold, false);
+                UiFactory.AddShadow(scritta);
+                UiFactory.Place(scritta.rectTransform, new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(largo + 10f, y), new Vector2(240f, IconeTasti.Altezza));
+                y -= IconeTasti.Altezza + 6f;
+            }
+        }
+
+        IEnumerable<(Glifo[], string)> RigheLegenda(bool tocco, bool pittura)
+        {
+            Glifo muovi = Glifo.Icona(UiIcon.Muovi), rotella = Glifo.Icona(UiIcon.Rotella);
+            if (tocco)
+            {
+                yield return (new[] { muovi }, Lingua.T("Muoviti"));
+                yield return (new[] { Glifo.Icona(UiIcon.Pizzico) }, Lingua.T("Avvicina la visuale"));
+            }
+            else if (pittura)
+            {
+                yield return (new[] { Glifo.Mouse(UiIcon.MouseSinistro) }, Lingua.T("Dipingi"));
+                yield return (new[] { Glifo.Mouse(UiIcon.MouseDestro) }, Lingua.T("Trascina: grandezza del pennello"));
+                yield return (new[] { Glifo.Mouse(UiIcon.MouseCentrale) }, Lingua.T("Gira attorno"));
+                // Col trackpad due dita girano attorno; la rotella avvicina.
+                yield return GameInput.TouchpadVisto ? (new[] { Glifo.Icona(UiIcon.Touchpad) }, Lingua.T("Due dita: gira attorno"))
+                                                     : (new[] { rotella }, Lingua.T("Avvicina la visuale"));
+                yield return (new[] { Glifo.Tasto("Shift"), rotella }, Lingua.T("Grandezza del pennello"));
+            }
+            else
+            {
+                yield return (new[] { muovi }, Lingua.T("Muoviti"));
+                yield return (new[] { Glifo.Tasto("Shift"), muovi }, Lingua.T("Corri"));
+                yield return (new[] { rotella }, Lingua.T("Avvicina la visuale"));
+                if (player.IsHunter)
+                {
+                    yield return (new[] { Glifo.Mouse(UiIcon.MouseSinistro) }, Lingua.T("Spara"));
+                    yield return (new[] { Glifo.Mouse(UiIcon.MouseDestro) }, Lingua.T("Cambia visuale"));
+                }
+            }
+        }
+
+        /// <summary>Il riquadro della modifica: le azioni da mettere nel pulsante scelto, la sua grandezza, i pulsanti di prima.</summary>
+        void CostruisciEditor()
+        {
+            const float Lato = 20f, Passo = 124f;
+            float largo = 6 * Passo - 8f + 2 * Lato;
+            Image fondo = UiFactory.CreatePanel("Modifica pulsanti", root);
+            editor = fondo.gameObject;
+            UiFactory.Place(fondo.rectTransform, new Vector2(0.5f, 1f), new Vector2(0.5f, 1f), new Vector2(0f, -16f), new Vector2(largo, 320f));
+            Text titolo = UiFactory.CreateText("Titolo", fondo.transform, Lingua.T("Modifica i pulsanti"), 24, UiTheme.Text, TextAnchor.MiddleLeft, FontStyle.Bold, false);
+            UiFactory.Place(titolo.rectTransform, new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(Lato, -12f), new Vector2(largo - 2 * Lato, 34f));
+            editorNota = UiFactory.CreateText("Nota", fondo.transform, "", 15, UiTheme.TextMuted, TextAnchor.MiddleLeft, FontStyle.Normal, true);
+            UiFactory.Place(editorNota.rectTransform, new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(Lato, -48f), new Vector2(largo - 2 * Lato, 24f));
+            for (int i = 0; i < GameActions.Selectable.Length; i++)
+            {
+                GameAction azione = GameActions.Selectable[i];
+                string nome = GameActions.Label(azione);
+                UiButton scelta = UiFactory.CreateButton(nome, fondo.transform, nome, new Vector2(Passo - 8f, 44f), GameActions.Icon(azione), 15);
+                UiFactory.Place((RectTransform)scelta.transform, new Vector2(0f, 1f), new Vector2(0f, 1f),
+                    new Vector2(Lato + i % 6 * Passo, -84f - i / 6 * 52f), new Vector2(Passo - 8f, 44f));
+                scelta.Clicked += () => { if (scelto != null) azioni.SetAction(scelto, azione); };
+            }
+            Text misura = UiFactory.CreateText("Grandezza", fondo.transform, Lingua.T("Grandezza"), 17, UiTheme.Text, TextAnchor.MiddleLeft, FontStyle.Bold, false);
+            UiFactory.Place(misura.rectTransform, new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(Lato, -196f), new Vector2(120f, 44f));
+            grandezza = UiSlider.Create("Grandezza", fondo.transform, HudLayoutStore.MinSize, HudLayoutStore.MaxSize, HudLayoutStore.DefaultSize);
+            UiFactory.Place((RectTransform)grandezza.transform, new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(Lato + 130f, -196f), new Vector2(largo - 2 * Lato - 130f, 44f));
+            grandezza.ValueChanged += v => { if (scelto != null) azioni.SetSize(scelto, v); };
+            UiButton predefiniti = UiFactory.CreateButton("Predefiniti", fondo.transform, Lingua.T("Predefiniti"), new Vector2(200f, 48f), UiIcon.Reset, 17);
+            UiFactory.Place((RectTransform)predefiniti.transform, new Vector2(0f, 0f), new Vector2(0f, 0f), new Vector2(Lato, 16f), new Vector2(200f, 48f));
+            predefiniti.Clicked += () => { azioni.ResetToDefault(); Scegli(null); };
+            UiButton fatto = UiFactory.CreateButton("Fatto", fondo.transform, Lingua.T("Fatto"), new Vector2(200f, 48f), UiIcon.Spunta, 17);
+            UiFactory.Place((RectTransform)fatto.transform, new Vector2(1f, 0f), new Vector2(1f, 0f), new Vector2(-Lato, 16f), new Vector2(200f, 48f));
+            fatto.NormalColor = UiTheme.AccentFill;
+            fatto.Clicked += FineModifica;
+            azioni.SlotSelected += Scegli;
+        }
+
+        /// <summary>Il pulsante della barra che si sta modificando; null: nessuno.</summary>
+        void Scegli(ActionSlot slot)
+        {
+            scelto = slot;
+            azioni.Select(slot);
+            editorNota.text = slot == null ? Lingua.T("Tocca un pulsante della barra per sceglierlo, trascinalo per spostarlo")
+                                           : Lingua.T("Pulsante {0}: scegli la sua azione e la sua grandezza", slot.Index + 1);
+            if (slot != null) grandezza.Value = slot.Size;
+        }
+
+        /// <summary>Fine della modifica: si torna alle impostazioni da cui si era partiti.</summary>
+        void FineModifica()
+        {
+            azioni.EditMode = false;
+            scelto = null;
+            editor.SetActive(false);
+            ApriImpostazioni(categoriaPulsanti);
         }
     }
 }

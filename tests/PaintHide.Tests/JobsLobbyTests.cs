@@ -44,31 +44,28 @@ namespace PaintHide.Tests
         }
 
         [Fact]
-        public void Job22ActionBarTriggersEditsAndKeepsALayoutPerInput()
+        public void Job22KeysTriggerTheBarAndItsEditFromTheSettingsOutlivesARestart()
         {
             using var gioco = new Gioco();
             PlayerNetwork me = gioco.PlaySolo();
-            ActionBar bar = Object.FindFirstObjectByType<ActionBar>();
-            Assert.Equal(GameAction.PaintMode, bar[2].Action);
-            EventSystem.HostClick(bar[2].gameObject);
+            Keyboard.HostTap(Key.Digit3);   // the third button: paint mode
             gioco.Wait(0.1f);
             Assert.Equal(PlayerMode.Paint, me.Modes.Mode);
 
-            bar.EditMode = true;
-            EventSystem.HostClick(bar[0].gameObject);   // in edit mode a click selects, it does not act
-            Assert.True(bar[0].Selected);
-            bar.SetAction(bar[0], GameAction.Jump);
-            bar.EditMode = false;
-            try
-            {
-                GameInput.TouchPreference = 1;          // the touch layout is its own
-                gioco.Wait(0.1f);
-                Assert.Equal(GameAction.PoseWheel, bar[0].Action);
-                GameInput.TouchPreference = 0;          // the desktop one kept the edit
-                gioco.Wait(0.1f);
-                Assert.Equal(GameAction.Jump, bar[0].Action);
-            }
-            finally { GameInput.TouchPreference = -1; }
+            Keyboard.HostTap(Key.Escape);
+            gioco.Wait(0.1f);
+            gioco.Press("Impostazioni");
+            gioco.Press("Comandi");
+            gioco.Press("Modifica i pulsanti");
+            gioco.Press("Pulsante 1");      // in edit mode a click selects, it does not act
+            gioco.Press("Ricomincia");
+            gioco.Press("Fatto");
+            Assert.Contains("Modifica i pulsanti", gioco.Screen);   // back on the settings
+
+            using var dopo = new Gioco(("PAINTHIDE_HOME", gioco.Home));   // the game again, on the same computer
+            dopo.PlaySolo();
+            Assert.Equal(GameAction.ResetPaint, Object.FindFirstObjectByType<ActionBar>()[0].Action);
+            Assert.Contains("Ricomincia", dopo.Screen);
             Assert.Empty(gioco.Exceptions);
         }
     
