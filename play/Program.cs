@@ -34,6 +34,7 @@ static class Program
                 commands.Add("quit");
             }) { IsBackground = true }.Start();
         }
+        Step();   // the first frame, the screen a person sees, comes before any typed command
         while (!EngineHost.HasQuit)
         {
             if (commands.TryTake(out string command) && !Run(command.Trim())) break;
