@@ -322,8 +322,8 @@ namespace PaintHide.Game
         /// <summary>
         /// Nelle stanze la prima partita della sessione parte da sola, Stanze.AttesaPrimoGiocatore
         /// secondi dopo che è arrivata la prima persona (coi bot, se mancano altri); fuori
-        /// dalle stanze (il gioco da soli, il server unico), che non hanno altro modo di cominciare,
-        /// parte così ogni partita.
+        /// dalle stanze (il gioco da soli, il server unico) parte così ogni partita, contando
+        /// dal ritorno nella sala d'attesa.
         /// </summary>
         private void AvvioDaSola()
         {
@@ -476,6 +476,8 @@ namespace PaintHide.Game
             message = "";
             ServerUltimaPartita = Time.realtimeSinceStartupAsDouble;
             Fase(RoundPhase.Lobby, 0f);
+            // La sala d'attesa torna per intero: la prossima partita da sola aspetta di nuovo (AvvioDaSola).
+            if (primoArrivo >= 0d) primoArrivo = Time.realtimeSinceStartupAsDouble;
             if (finita && IsStanza && !stanzaPrivata)
             {
                 ServerSessioneChiusa = true;
