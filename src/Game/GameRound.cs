@@ -146,6 +146,7 @@ namespace PaintHide.Game
         public override void OnStartServer()
         {
             modoServer = Stanze.Modo;
+            if (Stanze.Spots) modo = Mode.Spots;
         }
 
         /// <summary>Chi partecipa a una partita: tutti quelli che non stanno uscendo.</summary>

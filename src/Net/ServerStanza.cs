@@ -573,6 +573,17 @@ namespace PaintHide.Net
             }
         }
 
+        // La modalità delle partite del processo: PAINTHIDE_MODALITA o -modalita ("spots"), altrimenti la classica.
+        private static bool? spots;
+        public static bool Spots
+        {
+            get
+            {
+                if (spots == null) spots = Leggi("PAINTHIDE_MODALITA", "-modalita").ToLowerInvariant() == "spots";
+                return spots.Value;
+            }
+        }
+
         /// <summary>
         /// La radice dei file condivisi: PAINTHIDE_DATA_DIR se impostata, altrimenti la cartella dei dati persistenti.
         /// </summary>

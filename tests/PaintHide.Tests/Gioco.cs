@@ -58,7 +58,7 @@ namespace PaintHide.Tests
         static void ForgetStatics()
         {
             ((System.Collections.IDictionary)typeof(LimitiServer).GetField("conteggi", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
-            foreach (string f in new[] { "modo", "nome", "cartella", "postiLobby" })
+            foreach (string f in new[] { "modo", "nome", "cartella", "postiLobby", "spots" })
                 typeof(Stanze).GetField(f, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
             typeof(ProfileService).GetField("store", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
         }

@@ -75,21 +75,24 @@ namespace PaintHide.Tests
         [Fact]
         public void Job24SpotsModeScoresStillHidersAndShowsTheRanking()
         {
-            using var gioco = new Gioco();
-            gioco.PlaySolo();
-            EngineHost.SetField(GameRound.Instance, "modo", GameRound.Mode.Spots);   // the room scene's setting
-            // Points come only while a hunter sees a still hider: a round where the bots found
-            // everyone first scores none, so up to three rounds are played.
-            for (int giro = 0; giro < 3; giro++)
+            using var gioco = new Gioco(("PAINTHIDE_MODALITA", "spots"));   // the process's setting (README)
+            try
             {
-                Assert.True(gioco.Until(() => GameRound.CurrentPhase == RoundPhase.Reveal, 400));
-                if (PlayerNetwork.All.Any(p => p.IsHider && p.ServerSpotPoints > 0)) break;
-                Assert.True(gioco.Until(() => GameRound.CurrentPhase == RoundPhase.Lobby, 60));
+                gioco.PlaySolo();
+                // Points come only while a hunter sees a still hider: a round where the bots found
+                // everyone first scores none, so up to three rounds are played.
+                for (int giro = 0; giro < 3; giro++)
+                {
+                    Assert.True(gioco.Until(() => GameRound.CurrentPhase == RoundPhase.Reveal, 400));
+                    if (PlayerNetwork.All.Any(p => p.IsHider && p.ServerSpotPoints > 0)) break;
+                    Assert.True(gioco.Until(() => GameRound.CurrentPhase == RoundPhase.Lobby, 60));
+                }
+                Assert.Contains(PlayerNetwork.All, p => p.IsHider && p.ServerSpotPoints > 0);
+                gioco.Wait(0.2f);
+                Assert.Contains("Mimetismo: classifica finale", gioco.Screen);
+                Assert.Empty(gioco.Exceptions);
             }
-            Assert.Contains(PlayerNetwork.All, p => p.IsHider && p.ServerSpotPoints > 0);
-            gioco.Wait(0.2f);
-            Assert.Contains("Mimetismo: classifica finale", gioco.Screen);
-            Assert.Empty(gioco.Exceptions);
+            finally { System.Environment.SetEnvironmentVariable("PAINTHIDE_MODALITA", null); }
         }
 
         [Fact]
