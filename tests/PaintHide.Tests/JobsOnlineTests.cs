@@ -111,6 +111,12 @@ namespace PaintHide.Tests
             Assert.True(GameRound.Instance.StanzaPrivata);
             Assert.Equal(Room.codice, GameRound.Instance.CodiceStanza);
             Assert.Equal(Stanze.LunghezzaCodice, Room.codice.Length);
+            // The creator is the room's host and reads the code on the rules page of the menu.
+            Assert.True(gioco.UntilReal(() => PlayerNetwork.Local.IsHost, 5));
+            Keyboard.HostTap(Key.Escape);
+            gioco.Wait(0.1f);
+            gioco.Press("Regole della partita");
+            Assert.Contains("Codice della stanza: " + Room.codice, gioco.Screen);
             Assert.Empty(gioco.Exceptions);
         }
 

@@ -34,5 +34,49 @@ namespace PaintHide.Tests
             Assert.NotEqual(RoundWinner.None, GameRound.Instance.Winner);
             Assert.Empty(gioco.Exceptions);
         }
+
+        // The solo player is the host as the creator of a private room is (the same menu page, the same
+        // RequestStartRound to the server's ServerStartCountdown); a private room holds no bots, so a match
+        // there would take a second person and real time. The room's code on the page: Job07.
+        [Fact]
+        public void Job02And07HostStartsEachRoundFromTheRulesPageAndTheLobbyComesBackBetween()
+        {
+            using var gioco = new Gioco();
+            gioco.PlaySolo();
+            Regole(gioco);
+            Assert.Contains("Scegli le regole e avvia la partita", gioco.Screen);
+            gioco.Press("Meno Mappa");
+            Assert.Contains("Mappa: una a caso", gioco.Screen);
+            gioco.Press("Più Mappa");
+            for (int i = 0; i < 3; i++) gioco.Press("Meno Nascondersi");   // 60 → 15 s
+            for (int i = 0; i < 8; i++) gioco.Press("Meno Ricerca");       // 300 → 60 s
+            for (int i = 0; i < 4; i++) gioco.Press("Meno Soluzione");     // 30 → 10 s
+            Assert.Contains("Per nascondersi: 15 s", gioco.Screen);
+            gioco.Press("AVVIA LA PARTITA");
+            // The countdown, then hiding on the chosen map for the chosen time (a round by itself waits 30 s).
+            Assert.True(gioco.Until(() => GameRound.CurrentPhase == RoundPhase.Hiding, 8));
+            Assert.Equal((0, 15, 60, 10), (GameRound.Instance.CurrentMap, (int)GameRound.Instance.Settings.hideSeconds,
+                (int)GameRound.Instance.Settings.searchSeconds, (int)GameRound.Instance.Settings.revealSeconds));
+            Assert.True(GameRound.Instance.SecondsLeft <= 15f);
+            // After the reveal the lobby phase stays: the next round waits for the host or the lobby's time.
+            Assert.True(gioco.Until(() => GameRound.CurrentPhase == RoundPhase.Lobby, 90));
+            Assert.False(gioco.Until(() => GameRound.CurrentPhase != RoundPhase.Lobby, 20));
+            // The second round from the page, which keeps the last rules.
+            Regole(gioco);
+            gioco.Press("Più Nascondersi");
+            Assert.Contains("Per nascondersi: 30 s", gioco.Screen);
+            gioco.Press("AVVIA LA PARTITA");
+            Assert.True(gioco.Until(() => GameRound.CurrentPhase == RoundPhase.Hiding, 8));
+            Assert.Equal((30, 60), ((int)GameRound.Instance.Settings.hideSeconds, (int)GameRound.Instance.Settings.searchSeconds));
+            Assert.Empty(gioco.Exceptions);
+        }
+
+        // Esc, then the host's entry in the menu.
+        static void Regole(Gioco gioco)
+        {
+            UnityEngine.InputSystem.Keyboard.HostTap(UnityEngine.InputSystem.Key.Escape);
+            gioco.Wait(0.1f);
+            gioco.Press("Regole della partita");
+        }
     }
 }
