@@ -204,6 +204,52 @@ namespace PaintHide.Tests
             finally { Environment.SetEnvironmentVariable("PAINTHIDE_PROVA_INATTIVI", null); }
         }
 
+        // Two people in the lobby, this client and the console game as its own process: the menu's players
+        // page mutes the other's chat here and reports him to the lobby's moderation.
+        [Fact]
+        public void Job17And26PlayersPageMutesAnotherPlayerAndReportsHimToTheServer()
+        {
+            using var gioco = new Gioco();
+            Servers(gioco, 7778);   // the port the console game's "Entra nella prova sul tuo PC" joins
+            Join(gioco, InHub);
+            (PlayerNetwork chi, string testo) chat = default;
+            Action<PlayerNetwork, string> onChat = (p, t) => chat = (p, t);
+            PlayerNetwork.ChatReceived += onChat;
+            try
+            {
+                var altro = gioco.Play(0).StandardInput;
+                altro.WriteLine("wait 2");   // its first frames: the start menu set up, as a person sees it
+                altro.WriteLine("click Entra in locale");
+                altro.WriteLine("wait 10");
+                altro.WriteLine("key T");
+                altro.WriteLine("type ciao dal secondo");
+                Assert.True(gioco.UntilReal(() => chat.testo == "ciao dal secondo", 60), gioco.Output.ToString());
+                PlayerNetwork lui = chat.chi;
+                Assert.Contains("ciao dal secondo", gioco.Screen);
+
+                Keyboard.HostTap(Key.Escape);
+                gioco.Wait(0.1f);
+                gioco.Press("Giocatori");
+                gioco.Press(lui.PlayerName);
+                gioco.Press("Silenzia la chat");
+                altro.WriteLine("wait 1.5");   // the server takes one line a second
+                altro.WriteLine("key T");
+                altro.WriteLine("type ancora io");
+                Assert.True(gioco.UntilReal(() => chat.testo == "ancora io", 20));   // it arrives, and does not show
+                Assert.DoesNotContain("ancora io", gioco.Screen);
+
+                gioco.Press("Segnala");
+                string segnalazioni = Path.Combine(Stanze.Radice, "moderazione", "segnalazioni");
+                Assert.True(gioco.UntilReal(() => Directory.Exists(segnalazioni) && Directory.GetFiles(segnalazioni).Length == 1, 10));
+                string segnalazione = File.ReadAllText(Directory.GetFiles(segnalazioni)[0]);
+                Assert.Contains($"\"segnalato\":\"{lui.PlayerName}\"", segnalazione);
+                Assert.Contains("\"chat\":[\"ciao dal secondo\",\"ancora io\"]", segnalazione);
+                gioco.Press("Togli il silenzio");   // the muted list is static: leave it empty
+            }
+            finally { PlayerNetwork.ChatReceived -= onChat; }
+            Assert.Empty(gioco.Exceptions);
+        }
+
         [Fact]
         public void Job27RoomAdmitsOnlyWithATicketAndFreesTheSessionWhenLeft()
         {
