@@ -365,7 +365,17 @@ namespace PaintHide.Game
             message = "";
             ServerUltimaPartita = Time.realtimeSinceStartupAsDouble;
             Fase(RoundPhase.Hiding, settings.hideSeconds);
+            RpcRoundNuovo();
             Debug.Log($"[Partita] Nascondino su {MapName(currentMap)}: {cacciatori} cacciatori, {nascosti} nascosti");
+        }
+
+        /// <summary>Round nuovo, su ogni client: il mondo e i corpi ripartono senza la vernice dei colpi.</summary>
+        [ClientRpc]
+        private void RpcRoundNuovo()
+        {
+            ShotEffects.PulisciVernice();
+            foreach (PlayerNetwork p in PlayerNetwork.All)
+                if (p != null && p.PaintSync != null) p.PaintSync.ClearShotPaint();
         }
 
         private Vector3 PostoPedana(int n)

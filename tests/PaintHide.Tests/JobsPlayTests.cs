@@ -135,6 +135,40 @@ namespace PaintHide.Tests
             Assert.Empty(gioco.Exceptions);
         }
 
+        // A new round starts clean: the paint the last round's shots left on the world and on a
+        // hider's body is gone. Headless (graphicsDeviceType Null) neither is painted at all.
+        [Fact]
+        public void Job10NewRoundClearsTheWorldPaintAndTheBodysShotPaint()
+        {
+            using var gioco = Partita(PlayerRole.Hunter, RoundPhase.Searching);
+            PlayerNetwork io = PlayerNetwork.Local;
+            bool grafica = SystemInfo.graphicsDeviceType != UnityEngine.Rendering.GraphicsDeviceType.Null;
+            var colpita = typeof(PlayerPaintSync).GetField("hasShotPaint", BindingFlags.NonPublic | BindingFlags.Instance);
+            // A shot at the floor paints the world.
+            Click(gioco);
+            Mouse.HostDelta(new Vector2(0, -400));
+            Click(gioco);
+            if (grafica) Assert.True(gioco.Until(() => ShotEffects.Vernice.Punti > 0, 5));
+            // Each hider shot and found, as HunterGun sends it: the round ends, the hit body keeps the paint.
+            PlayerNetwork primo = null;
+            foreach (PlayerNetwork nascosto in PlayerNetwork.All.Where(p => p.IsHider).ToList())
+            {
+                io.ServerTeleport(nascosto.transform.position + nascosto.transform.forward * 2f, Quaternion.identity);
+                gioco.Wait(2);
+                Vector3 occhi = io.Head.position, bersaglio = nascosto.transform.position + Vector3.up * 0.3f;
+                io.Shoot(new Ray(occhi, bersaglio - occhi));
+                Assert.True(gioco.Until(() => nascosto.Found, 3));
+                primo ??= nascosto;
+            }
+            if (grafica) Assert.True((bool)colpita.GetValue(primo.PaintSync));
+            Assert.True(gioco.Until(() => GameRound.CurrentPhase == RoundPhase.Reveal, 5));
+            Assert.True(gioco.Until(() => GameRound.CurrentPhase == RoundPhase.Hiding, 120));
+            gioco.Wait(0.5f);
+            Assert.Equal(0, ShotEffects.Vernice.Punti);
+            Assert.False((bool)colpita.GetValue(primo.PaintSync));
+            Assert.Empty(gioco.Exceptions);
+        }
+
         [Fact]
         public void Job12HiderMakesCloneWithItsPaintAndRemovesIt()
         {
