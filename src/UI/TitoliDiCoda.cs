@@ -1,6 +1,7 @@
 using System;
 using System.Text;
 using PaintHide.Core;
+using PaintHide.Player;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.UI;
@@ -88,12 +89,14 @@ namespace PaintHide.UI
             contenuto.anchoredPosition = Vector2.zero;
             gameObject.SetActive(true);
             transform.SetAsLastSibling();
+            MenuCamera.Cinema = true;
         }
 
         public void Chiudi()
         {
             if (!gameObject.activeSelf) return;
             gameObject.SetActive(false);
+            MenuCamera.Cinema = false;
             Chiusi?.Invoke();
         }
 
