@@ -39,6 +39,7 @@ namespace PaintHide.Core
             var accendere = new List<GameObject>();
             Piazza(accendere, out Transform raduno, out Transform pedana);
             GameObject giocatore = PrefabGiocatore();
+            ArteSegnaposto();
 
             // La rete: il trasporto prima del gestore, che lo cerca nel suo Awake.
             GameObject rete = Spento("Rete", accendere);
@@ -407,6 +408,31 @@ namespace PaintHide.Core
             EngineHost.SetField(rete, "voice", voce);
             EngineHost.SetField(rete, "paintEffectsPrefab", EffettiPittura());
             return radice;
+        }
+
+        /// <summary>
+        /// L'arte dei vestiti e del baule, segnaposti vuoti fra le risorse: ogni vestito è un
+        /// PezzoVestito su un oggetto vuoto con una versione vuota per forma del corpo, sull'osso del
+        /// suo posto (testa sulla testa, busto e schiena sul petto; gambe e piedi seguono la pelle);
+        /// il baule è vuoto, con i punti Cerniera, Bocca e Bordo dove il codice li aspetta.
+        /// </summary>
+        private static void ArteSegnaposto()
+        {
+            foreach (VestitoDef vestito in VestitiCatalogo.Tutti)
+            {
+                GameObject prefab = EngineHost.NewPrefab(vestito.Chiave);
+                PezzoVestito pezzo = prefab.AddComponent<PezzoVestito>();
+                pezzo.pelle = vestito.Posto == PostoVestito.Gambe || vestito.Posto == PostoVestito.Piedi;
+                pezzo.osso = vestito.Posto == PostoVestito.Testa ? MannequinBone.Head : MannequinBone.Chest;
+                pezzo.versioni = new GameObject[BodyShape.Count];
+                for (int f = 0; f < pezzo.versioni.Length; f++) pezzo.versioni[f] = Punto(BodyShape.Names[f], prefab.transform, Vector3.zero).gameObject;
+                EngineHost.AddResource(vestito.Risorsa, prefab);
+            }
+            GameObject baule = EngineHost.NewPrefab("Baule");
+            Punto("Cerniera", baule.transform, new Vector3(0f, 0.46f, 0.3f));
+            Punto("Bocca", baule.transform, new Vector3(0f, 0.25f, 0f));
+            Punto("Bordo", baule.transform, new Vector3(0f, 0.45f, 0f));
+            EngineHost.AddResource("Baule/Baule", baule);
         }
 
         /// <summary>Il fucile base: una canna, con i punti Bocca, Impugnatura e Pompa e la mano della prima persona.</summary>

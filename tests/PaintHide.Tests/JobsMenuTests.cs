@@ -71,6 +71,28 @@ namespace PaintHide.Tests
         }
 
         [Fact]
+        public void Job16ABoughtHatWornFromTheClothesPageSitsOnTheHeadBone()
+        {
+            using var gioco = new Gioco();
+            PlayerNetwork io = gioco.PlaySolo();
+            Assert.True(gioco.Until(() => ProfileClient.HasLive, 5));
+            // Coins given to the host's profile on the server, which sends it to the player.
+            ProfileSession profilo = ProfileService.SessionOf(io);
+            profilo.Data.coins = 1000;
+            ProfileService.SendSnapshot(profilo);
+            Assert.True(gioco.Until(() => ProfileClient.Live.coins == 1000, 2));
+            gioco.Press("Livello");
+            Assert.True(gioco.Until(() => gioco.Screen.Contains("Codice di recupero"), 2), gioco.Screen);
+            gioco.Press("Vestiti");
+            gioco.Press("Cilindro");
+            // Bought, it is worn at once: its piece hangs on the body's head bone.
+            gioco.Press("Compra");
+            Transform testa = io.Pose.Bone(PaintHide.Player.MannequinBone.Head);
+            Assert.True(gioco.Until(() => testa.Find("cilindro") != null, 2), gioco.Screen);
+            Assert.Empty(gioco.Exceptions);
+        }
+
+        [Fact]
         public void Job18LanguageMenuSwitchesTheScreenToEnglish()
         {
             using var gioco = new Gioco();

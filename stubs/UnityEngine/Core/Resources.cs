@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Resources and TextAsset (engine stand-in, see README.md): text assets come from the Resources folder beside the program.
+// Stand-in for UnityEngine.Resources and TextAsset (engine stand-in, see README.md): text assets come from the Resources folder beside the program, other assets from what the host registered.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -22,6 +22,8 @@ namespace UnityEngine
     public static class Resources
     {
         static readonly Dictionary<string, TextAsset> texts = new Dictionary<string, TextAsset>();
+        // Assets the host registered under a Resources path (EngineHost.AddResource): the art a build would ship.
+        internal static readonly Dictionary<string, Object> added = new Dictionary<string, Object>();
 
         static string Folder => Path.Combine(AppContext.BaseDirectory, "Resources");
 
@@ -39,6 +41,7 @@ namespace UnityEngine
         public static T Load<T>(string path) where T : Object => Load(path, typeof(T)) as T;
         public static Object Load(string path, Type systemTypeInstance)
         {
+            if (path != null && added.TryGetValue(path, out var asset) && asset && systemTypeInstance.IsInstanceOfType(asset)) return asset;
             if (string.IsNullOrEmpty(path) || !systemTypeInstance.IsAssignableFrom(typeof(TextAsset))) return null;
             string full = Path.Combine(Folder, path);
             string dir = Path.GetDirectoryName(full), stem = Path.GetFileName(full);
