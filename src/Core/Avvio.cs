@@ -61,6 +61,11 @@ namespace PaintHide.Core
             EngineHost.SetField(colpi, "splatMaterial", Materiale("Macchia", Color.white));
             EngineHost.SetField(colpi, "verniceMaterial", Materiale("PaintHide/VerniceMondo", Color.white));
             EngineHost.SetField(colpi, "tracerMaterial", Materiale("Scia", Color.white));
+            // Le goccioline dei colpi: il sistema di particelle lo prepara chi lo crea.
+            var goccioline = new GameObject("Goccioline", typeof(ParticleSystem));
+            goccioline.transform.SetParent(colpi.transform, false);
+            ShotDroplets.Configure(goccioline.GetComponent<ParticleSystem>(), PhysicsLayers.SuperficiMask);
+            EngineHost.SetField(colpi, "droplets", goccioline.AddComponent<ShotDroplets>());
 
             GameObject camera = Spento("Main Camera", accendere);
             camera.tag = "MainCamera";
@@ -128,6 +133,116 @@ namespace PaintHide.Core
             }
             Poligono(t);
             Percorso(t);
+            Arredi(t);
+        }
+
+        // ---- Gli arredi della lobby: cielo, anelli, ninfee sull'acqua, stendardi ----
+
+        /// <summary>Dove starebbe il ponte sull'anello d'acqua, a nord: gli stendardi gli stanno a ovest e a est.</summary>
+        private static readonly Vector3 Ponte = new Vector3(0f, 0f, 16f);
+
+        private static void Arredi(Transform piazza)
+        {
+            var cielo = new GameObject("Cielo");
+            cielo.transform.SetParent(piazza, false);
+            EngineHost.SetField(cielo.AddComponent<LobbySky>(), "sky", Materiale("Skybox/Procedural", Color.white));
+
+            // Gli anelli del teletrasporto, sospesi sopra la pedana del poligono: una cornice piatta.
+            const float Lato = 1.6f, Barra = 0.08f;
+            var sbarre = new[]
+            {
+                (new Vector3(0f, 0f, (Lato - Barra) * 0.5f), new Vector3(Lato, Barra, Barra), 0),
+                (new Vector3(0f, 0f, -(Lato - Barra) * 0.5f), new Vector3(Lato, Barra, Barra), 0),
+                (new Vector3((Lato - Barra) * 0.5f, 0f, 0f), new Vector3(Barra, Barra, Lato), 0),
+                (new Vector3(-(Lato - Barra) * 0.5f, 0f, 0f), new Vector3(Barra, Barra, Lato), 0),
+            };
+            Transform anelli = Punto("Anelli teletrasporto", piazza, PedanaPoligono + Vector3.up * 2.2f);
+            anelli.gameObject.AddComponent<MeshFilter>().sharedMesh = MeshScatole("Anelli", sbarre, 2, false);
+            anelli.gameObject.AddComponent<MeshRenderer>().sharedMaterial = Materiale("Universal Render Pipeline/Lit", new Color(0.3f, 0.6f, 0.9f));
+            anelli.gameObject.AddComponent<LobbyFloater>();
+
+            Ninfee(piazza);
+            Stendardi(piazza);
+        }
+
+        /// <summary>
+        /// L'anello d'acqua attorno al cortile (a nord, fra 12,75 e 14,65 m dal centro), a filo del
+        /// pavimento, e le ninfee che ci galleggiano: piatte, in una mesh sola nel mondo, una scatola
+        /// sottile per ninfea.
+        /// </summary>
+        private static void Ninfee(Transform piazza)
+        {
+            var acqua = new GameObject("Acqua");
+            acqua.transform.SetParent(piazza, false);
+            IncrespatureAcqua cerchi = acqua.AddComponent<IncrespatureAcqua>();
+            EngineHost.SetField(cerchi, "materiale", Materiale("Universal Render Pipeline/Unlit", Color.white));
+            EngineHost.SetField(cerchi, "asse", Vector3.down * 0.45f);   // l'acqua calma sta 0,45 sopra l'asse: a filo del pavimento
+
+            float[] angoli = { -50f, -25f, 25f, 45f, 60f }, raggi = { 0.55f, 0.45f, 0.6f, 0.5f, 0.65f };
+            var centri = new Vector3[angoli.Length];
+            var foglie = new (Vector3, Vector3, int)[angoli.Length];
+            int[] inizi = new int[angoli.Length], quanti = new int[angoli.Length];
+            for (int i = 0; i < angoli.Length; i++)
+            {
+                float a = angoli[i] * Mathf.Deg2Rad, r = 13.7f;
+                centri[i] = new Vector3(Mathf.Sin(a) * r, NinfeeGalleggianti.SopraAcqua, Mathf.Cos(a) * r);
+                foglie[i] = (centri[i] + Vector3.down * 0.01f, new Vector3(2f * raggi[i], 0.02f, 2f * raggi[i]), 0);
+                inizi[i] = 24 * i;   // 24 punti per scatola, una dopo l'altra
+                quanti[i] = 24;
+            }
+            var ninfee = new GameObject("Ninfee");
+            ninfee.transform.SetParent(piazza, false);
+            MeshFilter filtro = ninfee.AddComponent<MeshFilter>();
+            filtro.sharedMesh = MeshScatole("Foglie di ninfea", foglie, angoli.Length, false);
+            ninfee.AddComponent<MeshRenderer>().sharedMaterial = Materiale("Universal Render Pipeline/Lit", new Color(0.3f, 0.65f, 0.3f));
+            ninfee.AddComponent<NinfeeGalleggianti>().Imposta(centri, raggi, new[] { filtro }, inizi, quanti, cerchi);
+        }
+
+        /// <summary>
+        /// I due stendardi pubblicitari a ovest (0) e a est (1) del ponte, rivolti al cortile. Le loro
+        /// aste sono copie della stessa forma, unite con i loro urti; davanti, il riquadro per
+        /// l'immagine e la scritta segnaposto, lettere che sfumano nel colore della targa.
+        /// </summary>
+        private static void Stendardi(Transform piazza)
+        {
+            Color targa = new Color(0.95f, 0.95f, 0.92f), scritta = new Color(0.85f, 0.3f, 0.3f);
+            var copie = new Matrix4x4[2];
+            for (int numero = 0; numero < 2; numero++)
+            {
+                Vector3 dove = Ponte + new Vector3(numero == 0 ? -3f : 3f, 0f, 0f);
+                copie[numero] = Matrix4x4.TRS(dove + Vector3.up * StendardoPubblicita.Altezza * 0.5f, Quaternion.identity,
+                    new Vector3(StendardoPubblicita.Larghezza, StendardoPubblicita.Altezza, 0.12f));
+                Transform stendardo = Punto(numero == 0 ? "Stendardo ovest" : "Stendardo est", piazza, dove);
+                Transform davanti = Punto("Davanti", stendardo, new Vector3(0f, StendardoPubblicita.Altezza * 0.6f, -0.07f));
+                davanti.gameObject.AddComponent<MeshFilter>().sharedMesh = MeshScatole("Riquadro", new[] { (Vector3.zero, new Vector3(StendardoPubblicita.Larghezza - 0.2f, 2.2f, 0.01f), 0) }, 1, false);
+                MeshRenderer riquadro = davanti.gameObject.AddComponent<MeshRenderer>();
+                riquadro.sharedMaterial = Materiale("Universal Render Pipeline/Lit", targa);
+                Transform segnaposto = Punto("Spazio pubblicitario", davanti, new Vector3(0f, 0f, -0.03f));
+                var lettere = new Renderer[4];
+                for (int l = 0; l < lettere.Length; l++)
+                {
+                    Transform lettera = Punto("Lettera " + l, segnaposto, new Vector3((l - 1.5f) * 0.4f, 0f, 0f));
+                    lettera.gameObject.AddComponent<MeshFilter>().sharedMesh = MeshScatole("Lettera", new[] { (Vector3.zero, new Vector3(0.3f, 0.4f, 0.04f), 0) }, 1, false);
+                    lettere[l] = lettera.gameObject.AddComponent<MeshRenderer>();
+                    lettere[l].sharedMaterial = Materiale("Universal Render Pipeline/Lit", scritta);
+                }
+                segnaposto.gameObject.AddComponent<TitoloMimetico>().Imposta(lettere, new[] { scritta }, targa);
+                StendardoPubblicita pubblicita = stendardo.gameObject.AddComponent<StendardoPubblicita>();
+                EngineHost.SetField(pubblicita, "numero", numero);
+                EngineHost.SetField(pubblicita, "riquadro", riquadro);
+                EngineHost.SetField(pubblicita, "segnaposto", segnaposto.gameObject);
+            }
+            var aste = new GameObject("Copie unite");
+            aste.transform.SetParent(piazza, false);
+            EngineHost.SetField(aste.AddComponent<CopieUnite>(), "pezzi", new[]
+            {
+                new CopieUnite.Pezzo
+                {
+                    nome = "Stendardi", copie = copie, urtoMisure = Vector3.one,
+                    forma = MeshScatole("Stendardo", new[] { (Vector3.zero, Vector3.one, 0) }, 1, false),
+                    materiale = Materiale("Universal Render Pipeline/Lit", new Color(0.35f, 0.3f, 0.28f)),
+                },
+            });
         }
 
         // ---- Il poligono e il percorso di parkour, nel cortile della lobby ----

@@ -10,8 +10,8 @@ using Xunit;
 
 namespace PaintHide.Tests
 {
-    // Jobs 11 and 20 (../shared/JOBS.md): the shooting range and the parkour course in the solo game's
-    // lobby yard, walked to with the keys as a person does.
+    // Jobs 11, 20 and 32 (../shared/JOBS.md): the shooting range, the parkour course and the scene's
+    // components in the solo game's lobby yard, walked to with the keys as a person does.
     public class JobsRangeTests
     {
         // Holds W/A/S/D (seen from the camera) towards the point until the player is within reach of it.
@@ -95,6 +95,24 @@ namespace PaintHide.Tests
                 Assert.Empty(gioco.Exceptions);
             }
             finally { ParkourCourse.Finished -= done; }
+        }
+
+        [Fact]
+        public void Job32ALilyInTheYardSinksUnderThePlayer()
+        {
+            using var gioco = new Gioco();
+            PlayerNetwork io = gioco.PlaySolo();
+            var ninfee = Object.FindAnyObjectByType<NinfeeGalleggianti>();
+            int n = Enumerable.Range(0, ninfee.Quante).OrderBy(i => Vector3.Distance(ninfee.Centro(i), io.transform.position)).First();
+            Vector3 centro = ninfee.Centro(n);
+            Mesh foglie = ninfee.GetComponentInChildren<MeshFilter>().sharedMesh;
+            // The lily's highest point, where a person sees it.
+            float Cima() => foglie.vertices.Where(v => new Vector2(v.x - centro.x, v.z - centro.z).magnitude <= ninfee.Raggio(n) * 1.5f).Max(v => v.y);
+            Assert.Equal(centro.y, Cima(), 4);
+            Assert.True(Walk(gioco, centro, 0.2f, 20));
+            Assert.True(gioco.Until(() => Cima() < centro.y - 0.001f, 1));
+            Assert.True(ninfee.ScesaAdesso(n) > 0f);
+            Assert.Empty(gioco.Exceptions);
         }
     }
 }
