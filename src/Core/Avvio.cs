@@ -138,8 +138,11 @@ namespace PaintHide.Core
 
         // ---- Gli arredi della lobby: cielo, anelli, ninfee sull'acqua, stendardi ----
 
-        /// <summary>Dove starebbe il ponte sull'anello d'acqua, a nord: gli stendardi gli stanno a ovest e a est.</summary>
-        private static readonly Vector3 Ponte = new Vector3(0f, 0f, 16f);
+        /// <summary>
+        /// Dove starebbe il ponte sull'anello d'acqua, a nord contro il muro: gli stendardi gli stanno
+        /// a ovest e a est, con la schiena al muro (nessun angolo dietro cui nascondersi).
+        /// </summary>
+        private static readonly Vector3 Ponte = new Vector3(0f, 0f, 18f - 0.25f - 0.06f);
 
         private static void Arredi(Transform piazza)
         {
