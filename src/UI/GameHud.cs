@@ -43,6 +43,10 @@ namespace PaintHide.UI
 
         bool ProfiloAperto => profilo != null && profilo.IsOpen;
 
+        /// <summary>La tastiera è di un campo di testo: la chat o un campo della pagina di paint.</summary>
+        bool Scrive => chat.IsTyping || (EventSystem.current != null && EventSystem.current.currentSelectedGameObject != null
+                       && EventSystem.current.currentSelectedGameObject.GetComponent<InputField>() is InputField campo && campo.isFocused);
+
         public static GameHud Create(PlayerNetwork player, PlayerCamera cameraRig)
         {
             var canvasObject = new GameObject("Interfaccia di gioco", typeof(RectTransform), typeof(Canvas), typeof(CanvasScaler), typeof(GraphicRaycaster));
@@ -133,7 +137,7 @@ namespace PaintHide.UI
             chat.SetPaintLayout(player.Modes != null && player.Modes.Mode == PlayerMode.Paint);
             pittura.Mostra(player.Modes != null && player.Modes.Mode == PlayerMode.Paint);
             Tasti();
-            GameInput.Blocked = chat.IsTyping || menu.IsOpen || ProfiloAperto || ruota.IsOpen || FinePartita.Aperta;
+            GameInput.Blocked = Scrive || menu.IsOpen || ProfiloAperto || ruota.IsOpen || FinePartita.Aperta;
             Barra();
             azioni.RefreshStates(Attiva, GameActions.Label);
         }
@@ -142,8 +146,8 @@ namespace PaintHide.UI
         {
             Keyboard tastiera = Keyboard.current;
             // Il fotogramma in cui la chat si chiude (con Invio o Esc) il tasto è ancora suo.
-            bool scrive = chat.IsTyping || scriveva;
-            scriveva = chat.IsTyping;
+            bool scrive = Scrive || scriveva;
+            scriveva = Scrive;
             if (tastiera == null || scrive) return;
 
             if (tastiera.escapeKey.wasPressedThisFrame)

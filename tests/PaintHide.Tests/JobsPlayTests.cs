@@ -146,6 +146,11 @@ namespace PaintHide.Tests
             Assert.True(gioco.Until(() => io.PaintSync.Storia.Count == 1, 2));
             Color32 atteso = Color.HSVToRGB(0f, 0.8f, 0.75f), dato = io.PaintSync.Storia[0].color;
             Assert.True(Mathf.Abs(atteso.r - dato.r) <= 3 && Mathf.Abs(atteso.g - dato.g) <= 3 && Mathf.Abs(atteso.b - dato.b) <= 3, atteso + " " + dato);
+            // A key pressed while a field of the page has the keyboard stays there: 3 is not the bar's third slot.
+            EventSystem.HostClick(GameObject.Find("Campo Durezza"));
+            gioco.Wait(0.1f);
+            Tap(gioco, Key.Digit3);
+            Assert.Equal(PlayerMode.Paint, io.Modes.Mode);
             Assert.Empty(gioco.Exceptions);
         }
 
