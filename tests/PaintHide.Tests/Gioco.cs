@@ -53,10 +53,13 @@ namespace PaintHide.Tests
             try { Directory.Delete(Home, true); } catch (IOException) { }
         }
 
-        // What the game reads once per process (mode, room folder, profile store) is read again, and
-        // the server's rate limits (timed by a clock each test restarts) start afresh.
-        static void ForgetStatics()
+        // What the game reads once per process (mode, room folder, profile store, ban list) is read again,
+        // and the server's rate limits (timed by a clock each test restarts) start afresh.
+        internal static void ForgetStatics()
         {
+            var moderazione = typeof(Moderazione);
+            moderazione.GetField("elenco", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, Activator.CreateInstance(moderazione.GetNestedType("Elenco", BindingFlags.NonPublic | BindingFlags.Public)));
+            moderazione.GetField("prossimaLettura", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, 0f);
             ((System.Collections.IDictionary)typeof(LimitiServer).GetField("conteggi", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
             foreach (string f in new[] { "modo", "nome", "cartella", "postiLobby", "spots" })
                 typeof(Stanze).GetField(f, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);

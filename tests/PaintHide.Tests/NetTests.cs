@@ -26,7 +26,7 @@ namespace PaintHide.Tests
             Environment.SetEnvironmentVariable("PAINTHIDE_DATA_DIR", dir);
             Environment.SetEnvironmentVariable("PAINTHIDE_HOME", dir);
             Environment.SetEnvironmentVariable("PAINTHIDE_MODO", "lobby");
-            ForgetStatics();
+            Gioco.ForgetStatics();
             GeneratedNetworkCode.InitReadWriters();
         }
 
@@ -35,16 +35,8 @@ namespace PaintHide.Tests
             if (manager != null) { manager.StopClient(); manager.StopServer(); }
             EngineHost.Reset();
             Environment.SetEnvironmentVariable("PAINTHIDE_MODO", null);
-            ForgetStatics();
+            Gioco.ForgetStatics();
             try { Directory.Delete(dir, true); } catch (IOException) { }
-        }
-
-        // The settings the game reads once per process (mode, room folder, profile store) are read again.
-        static void ForgetStatics()
-        {
-            foreach (string f in new[] { "modo", "nome", "cartella", "postiLobby" })
-                typeof(Stanze).GetField(f, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
-            typeof(ProfileService).GetField("store", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
         }
 
         // The scene's network object: transport, the game's manager (it adds its authenticator) and a player prefab.
