@@ -22,6 +22,7 @@ static class Program
     static int Main(string[] args)
     {
         bool batch = args.Contains("-batchmode");
+        Application.isMobilePlatform = args.Contains("-phone");   // played as on a phone
         EngineHost.Boot(new[] { "play" }.Concat(args).ToArray(), typeof(PaintHide.Game.GameRound).Assembly);
         last = clock.Elapsed.TotalSeconds;
         var commands = new BlockingCollection<string>();
@@ -36,8 +37,8 @@ static class Program
         }
         while (!EngineHost.HasQuit)
         {
+            Step();   // the first frame (Start) runs before any command, as a person sees the screen only then
             if (commands.TryTake(out string command) && !Run(command.Trim())) break;
-            Step();
         }
         return EngineHost.ExitCode;
     }
@@ -71,16 +72,41 @@ static class Program
             case "wait": Wait(Seconds(a, 0, 1f)); break;
             case "click": Click(rest); break;
             case "type": Keyboard.HostType(rest + "\n"); Wait(0.1f); break;
-            case "key":
-                if (!Enum.TryParse(a.FirstOrDefault(), true, out Key key)) { Console.WriteLine("? key " + rest); break; }
-                Keyboard.HostSet(key, true); Wait(Seconds(a, 1, 0.1f)); Keyboard.HostSet(key, false); Wait(0.05f);
+            case "key":   // keys held together: key LeftShift+W 2
+                Key[] keys = (a.FirstOrDefault() ?? "").Split('+').Select(k => Enum.TryParse(k, true, out Key key) ? key : Key.None).ToArray();
+                if (keys.Contains(Key.None)) { Console.WriteLine("? key " + rest); break; }
+                foreach (Key k in keys) Keyboard.HostSet(k, true);
+                Wait(Seconds(a, 1, 0.1f));
+                foreach (Key k in keys) Keyboard.HostSet(k, false);
+                Wait(0.05f);
                 break;
             case "mouse":
                 int button = a.FirstOrDefault() == "right" ? 1 : 0;
                 Mouse.HostButton(button, true); Wait(Seconds(a, 1, 0.1f)); Mouse.HostButton(button, false); Wait(0.05f);
                 break;
             case "look": Mouse.HostDelta(new Vector2(Seconds(a, 0, 0), Seconds(a, 1, 0))); Wait(0.05f); break;
-            default: Console.WriteLine("? " + line + "  (screen, click <text>, type <text>, key <Key> [s], mouse <left|right> [s], look <dx> <dy>, wait <s>, quit)"); break;
+            case "point": Point(rest, a); break;
+            case "drag":   // from the pointer to x y in ten frames with the button held, held there [s]
+                int held = a.Contains("right") ? 1 : 0;
+                Vector2 from = Mouse.current.position.ReadValue(), to = new Vector2(Seconds(a, 0, from.x), Seconds(a, 1, from.y));
+                Mouse.HostButton(held, true); Wait(0.05f);
+                for (int i = 1; i <= 10; i++) { Mouse.HostMove(Vector2.Lerp(from, to, i / 10f)); Step(); }
+                Wait(a.Length > 2 ? Seconds(a, a.Length - 1, 0.1f) : 0.1f); Mouse.HostButton(held, false); Wait(0.05f);
+                break;
+            case "wheel":   // one notch a frame, up or (negative) down
+                for (int i = 0; i < Math.Abs((int)Seconds(a, 0, 1)); i++) { Mouse.HostScroll(new Vector2(0, Math.Sign(Seconds(a, 0, 1)) * 120)); Step(); }
+                Wait(0.05f);
+                break;
+            case "pause":   // the app paused (home button, screen off) for some seconds: no frames run
+                EngineHost.Pause(true);
+                Thread.Sleep(TimeSpan.FromSeconds(Seconds(a, 0, 5f)));
+                EngineHost.Pause(false);
+                double now = clock.Elapsed.TotalSeconds;
+                EngineHost.Frame((float)(now - last));   // the pause shows in the real time, as in the engine
+                last = now;
+                Wait(0.1f);
+                break;
+            default: Console.WriteLine("? " + line + "  (screen, click <text>, type <text>, key <Key>[+<Key>] [s], mouse <left|right> [s], look <dx> <dy>, point <x> <y>|<text>, drag <x> <y> [right] [s], wheel <notches>, pause <s>, wait <s>, quit)"); break;
         }
         return true;
     }
@@ -110,8 +136,8 @@ static class Program
         for (int i = 0; i < t.childCount; i++) Show(t.GetChild(i), sb);
     }
 
-    // What a person can press: a component that takes clicks (Button, the game's own buttons).
-    static Component Pressable(GameObject go) => go.GetComponents<Component>().FirstOrDefault(c => c is IPointerClickHandler);
+    // What a person can press: a component that takes clicks (Button, the game's own buttons), or an input field.
+    static Component Pressable(GameObject go) => go.GetComponents<Component>().FirstOrDefault(c => c is IPointerClickHandler || c is InputField);
 
     static bool Enabled(Component c) => !(c is Selectable s) || s.interactable;
 
@@ -125,12 +151,34 @@ static class Program
 
     static void Click(string what)
     {
-        var button = Object.FindObjectsByType<Transform>(FindObjectsSortMode.None)
-            .Select(t => Pressable(t.gameObject)).Where(c => c != null && c.gameObject.activeInHierarchy && Enabled(c))
-            .OrderBy(c => Label(c.transform).Equals(what, StringComparison.OrdinalIgnoreCase) ? 0 : 1)
-            .FirstOrDefault(c => Label(c.transform).IndexOf(what, StringComparison.OrdinalIgnoreCase) >= 0 || c.name.IndexOf(what, StringComparison.OrdinalIgnoreCase) >= 0);
+        var button = Find(what, Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).Select(t => Pressable(t.gameObject)).Where(c => c != null && Enabled(c)));
         if (button == null) { Console.WriteLine("? no button " + what); return; }
         EventSystem.HostClick(button.gameObject);
         Wait(0.1f);
+    }
+
+    // The active one whose label (what can be pressed) or name holds the text, an exact one first.
+    static Component Find(string what, System.Collections.Generic.IEnumerable<Component> among)
+    {
+        bool Says(Component c, bool exact) => new[] { c.name, c is RectTransform ? c.name : Label(c.transform) }
+            .Any(s => exact ? s.Equals(what, StringComparison.OrdinalIgnoreCase) : s.IndexOf(what, StringComparison.OrdinalIgnoreCase) >= 0);
+        return among.Where(c => c != null && c.gameObject.activeInHierarchy).OrderBy(c => Says(c, true) ? 0 : 1).FirstOrDefault(c => Says(c, false));
+    }
+
+    // The pointer to a screen point (pixels, origin bottom left) or to the middle of the UI object
+    // (a button, or any object by its name) that holds the text; says where it is.
+    static void Point(string what, string[] a)
+    {
+        Vector2 at = new Vector2(Seconds(a, 0, float.NaN), Seconds(a, 1, float.NaN));
+        if (float.IsNaN(at.x) || float.IsNaN(at.y))
+        {
+            var target = Find(what, Object.FindObjectsByType<RectTransform>(FindObjectsSortMode.None).Select(t => Pressable(t.gameObject) ?? (Component)t)
+                .OrderBy(c => c is RectTransform ? 1 : 0));
+            if (target == null) { Console.WriteLine("? nothing called " + what); return; }
+            at = EventSystem.HostScreenPoint(target.gameObject);
+        }
+        Mouse.HostMove(at);
+        Wait(0.05f);
+        Console.WriteLine($"pointer at {at.x:0} {at.y:0} of {UnityEngine.Screen.width}x{UnityEngine.Screen.height}");
     }
 }

@@ -26,7 +26,7 @@ namespace PaintHide.Core
         /// <summary>Dove si entra nella sala d'attesa, dove aspettano i cacciatori e dove sta la mappa.</summary>
         private static readonly Vector3 Raduno = new Vector3(0f, 0f, -10f);
         private static readonly Vector3 Pedana = new Vector3(7f, 0f, -10f);
-        private static readonly Vector3 Mappa = new Vector3(0f, 0f, 7f);
+        private static readonly Vector3 Mappa = new Vector3(0f, 0f, 50f);
         /// <summary>La pedana del poligono, l'isoletta di tiro oltre il muro sud e la partenza del percorso.</summary>
         private static readonly Vector3 PedanaPoligono = new Vector3(-7f, 0f, -10f);
         private static readonly Vector3 Isoletta = new Vector3(0f, 0f, -42f);
@@ -109,11 +109,14 @@ namespace PaintHide.Core
             pedana.SetParent(t, false);
             pedana.position = Pedana;
 
-            // La mappa 0, nella sua scena come le mappe scaricate: qualche cassa e qualche muretto
-            // dietro cui nascondersi.
+            // La mappa 0, nella sua scena come le mappe scaricate e lontana dalla sala d'attesa, dove
+            // i cacciatori aspettano: un cortile chiuso, qualche cassa e qualche muretto dietro cui nascondersi.
             var mappa = new GameObject("Mappa_0");
             SceneManager.MoveGameObjectToScene(mappa, SceneManager.CreateScene("Mappa_Cortile"));
             mappa.transform.position = Mappa;
+            Scatola("Pavimento", mappa.transform, Mappa + Vector3.down * 0.5f, new Vector3(20f, 1f, 20f), new Color(0.55f, 0.6f, 0.5f));
+            for (int i = 0; i < 4; i++)
+                Scatola("Muro", mappa.transform, Mappa + Quaternion.Euler(0f, i * 90f, 0f) * new Vector3(0f, 1.5f, 10f), i % 2 == 0 ? new Vector3(20f, 3f, 0.5f) : new Vector3(0.5f, 3f, 20f), muro);
             MappaInfo info = mappa.AddComponent<MappaInfo>();
             EngineHost.SetField(info, "index", 0);
             EngineHost.SetField(info, "displayName", "Cortile");

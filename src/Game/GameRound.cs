@@ -146,6 +146,8 @@ namespace PaintHide.Game
         public override void OnStartServer()
         {
             modoServer = Stanze.Modo;
+            // Un server nuovo (anche una seconda partita da soli) comincia senza la partita lasciata dal precedente.
+            ServerAzzera();
         }
 
         /// <summary>Chi partecipa a una partita: tutti quelli che non stanno uscendo.</summary>
@@ -240,11 +242,15 @@ namespace PaintHide.Game
             RimandaTuttiAllHub(motivo);
         }
 
-        private static void RimandaTuttiAllHub(string motivo)
+        /// <summary>A fine partita non si chiude: chi guarda le scelte di fine partita ci resta e il client torna da sé.</summary>
+        private static void RimandaTuttiAllHub(string motivo, bool chiudi = true)
         {
             foreach (PlayerNetwork p in PlayerNetwork.All.ToList())
                 if (p != null && !p.IsBot && p.connectionToClient != null)
-                    PaintHideNetworkManager.ServerRimandaAllHub(p.connectionToClient, motivo);
+                {
+                    if (chiudi) PaintHideNetworkManager.ServerRimandaAllHub(p.connectionToClient, motivo);
+                    else { p.connectionToClient.Send(new AvvisoServer { testo = motivo }); p.connectionToClient.Send(new TornaAllHub()); }
+                }
         }
 
         // ---- Le fasi ----
@@ -479,7 +485,7 @@ namespace PaintHide.Game
             if (finita && IsStanza && !stanzaPrivata)
             {
                 ServerSessioneChiusa = true;
-                RimandaTuttiAllHub(Lingua.N("Partita finita: scegli la prossima mappa dalla lobby"));
+                RimandaTuttiAllHub(Lingua.N("Partita finita: scegli la prossima mappa dalla lobby"), false);
             }
         }
 

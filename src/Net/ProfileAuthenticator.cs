@@ -74,6 +74,8 @@ namespace PaintHide.Net
                 Rifiuta(conn, motivo, false);
                 return;
             }
+            // Smistato in un'altra lobby: il profilo lo apre quella.
+            if (ServerHub.Smistato(conn)) return;
             ProfileSession session = ProfileService.Open(hello, indirizzo, atteso, out string token, out string notice);
             conn.authenticationData = session;
             conn.Send(new ProfileWelcome { ok = true, token = token ?? "", notice = notice ?? "" });

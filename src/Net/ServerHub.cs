@@ -69,12 +69,7 @@ namespace PaintHide.Net
 
         private void Update()
         {
-            foreach (NetworkConnectionToClient conn in NetworkServer.connections.Values.ToList())
-            {
-                if (conn == null || conn is LocalConnectionToClient || !visti.Add(conn)) continue;
-                // Chi arriva non conta ancora se non è entrato; se è già entrato si toglie dal conto.
-                if (GiocatoriQui() - (conn.isAuthenticated ? 1 : 0) >= Stanze.PostiLobby) Smista(conn);
-            }
+            foreach (NetworkConnectionToClient conn in NetworkServer.connections.Values.ToList()) Guarda(conn);
             // Si dimenticano le connessioni che non ci sono più.
             if (visti.Count > NetworkServer.connections.Count)
             {
@@ -93,6 +88,18 @@ namespace PaintHide.Net
                 aggiornato = Stanze.Adesso,
             });
         }
+
+        /// <summary>Chi arriva si guarda una volta: se la lobby è piena va in un'altra. Vero per chi è stato smistato.</summary>
+        private bool Guarda(NetworkConnectionToClient conn)
+        {
+            // Chi arriva non conta ancora se non è entrato; se è già entrato si toglie dal conto.
+            if (conn != null && !(conn is LocalConnectionToClient) && visti.Add(conn)
+                && GiocatoriQui() - (conn.isAuthenticated ? 1 : 0) >= Stanze.PostiLobby) Smista(conn);
+            return smistati.Contains(conn);
+        }
+
+        /// <summary>Chi va in un'altra lobby non riceve qui il codice del profilo: non gliene si apre uno (anche se si presenta prima che Update lo guardi).</summary>
+        public static bool Smistato(NetworkConnectionToClient conn) => istanza != null && istanza.Guarda(conn);
 
         /// <summary>
         /// Lobby piena: chi arriva va nella prima lobby viva che ha posto (il client lo accetta anche prima di entrare).

@@ -433,8 +433,11 @@ namespace PaintHide.Player
         {
             if (guida.sqrMagnitude < 0.0001f) return;
             guida = Vector2.ClampMagnitude(guida, 1f);
+            // Di lato come sullo schermo: verso la destra della camera, come quando si cammina.
+            Vector3 lato = transform.right;
+            if (CameraRig != null && Vector3.Dot(Quaternion.Euler(0f, CameraRig.Yaw, 0f) * Vector3.right, lato) < 0f) lato = -lato;
             Vector3 nuovo = transform.position
-                + (transform.right * guida.x + Vector3.up * guida.y) * (climbSpeed * dt);
+                + (lato * guida.x + Vector3.up * guida.y) * (climbSpeed * dt);
             nuovo.y = Mathf.Max(nuovo.y, baseMuro);
             float alto = capsula.height * Size;
             if (nuovo.y > transform.position.y && Physics.Raycast(transform.position + Vector3.up * alto, Vector3.up,

@@ -178,6 +178,25 @@ namespace PaintHide.Tests
         }
 
         [Fact]
+        public void Job13OnTheWallSidewaysFollowsTheScreen()
+        {
+            using var gioco = Partita(PlayerRole.Hider, RoundPhase.Hiding);
+            PlayerNetwork io = PlayerNetwork.Local;
+            // The back to the map's north wall; the paint page turns the camera to the face, E goes back.
+            io.ServerTeleport(MappaInfo.Trova(0).transform.position + new Vector3(3f, 0f, 9.6f), Quaternion.Euler(0f, 180f, 0f));
+            gioco.Wait(0.5f);
+            gioco.Press("Dipingi");
+            Tap(gioco, Key.E);
+            Tap(gioco, Key.Q);
+            Assert.True(io.Movement.AttachedToWall);
+            // D moves the body to the right of the screen.
+            Vector3 da = io.transform.position;
+            Hold(gioco, Key.D, 0.5f);
+            Assert.True(Vector3.Dot(io.transform.position - da, Camera.main.transform.right) > 0.2f, (io.transform.position - da) + " " + Camera.main.transform.right);
+            Assert.Empty(gioco.Exceptions);
+        }
+
+        [Fact]
         public void Job14WalkRunJumpLookAndFreeCamera()
         {
             using var gioco = Solo();

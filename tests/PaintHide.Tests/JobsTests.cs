@@ -1,3 +1,4 @@
+using System.Linq;
 using PaintHide.Game;
 using PaintHide.Net;
 using UnityEngine;
@@ -32,6 +33,22 @@ namespace PaintHide.Tests
             Assert.Matches(@"(?m)^\d+:\d\d$", gioco.Screen);
             Assert.True(gioco.Until(() => GameRound.CurrentPhase == RoundPhase.Reveal, 400));
             Assert.NotEqual(RoundWinner.None, GameRound.Instance.Winner);
+            Assert.Empty(gioco.Exceptions);
+        }
+
+        [Fact]
+        public void Job02SecondSoloGameAfterLeavingMidRoundStartsCleanWithItsBots()
+        {
+            // A hider leaves in the hiding phase (the round goes on without him), then plays alone again.
+            using var gioco = JobsPlayTests.Partita(PlayerRole.Hider, RoundPhase.Hiding);
+            UnityEngine.InputSystem.Keyboard.HostTap(UnityEngine.InputSystem.Key.Escape);
+            gioco.Wait(0.1f);
+            gioco.Press("Esci");
+            Assert.True(gioco.Until(() => gioco.Screen.Contains("Gioca da solo con i bot"), 5), gioco.Screen);
+            PlayerNetwork io = gioco.PlaySolo();
+            Assert.Equal(RoundPhase.Lobby, GameRound.CurrentPhase);
+            Assert.Equal(PlayerRole.None, io.Role);
+            Assert.Equal(3, PlayerNetwork.All.Count(p => p.IsBot));
             Assert.Empty(gioco.Exceptions);
         }
     }

@@ -1,4 +1,5 @@
 // Stand-in for UnityEngine.EventSystems event data, handler interfaces and ExecuteEvents (engine stand-in, see README.md).
+using System;
 using System.Collections.Generic;
 
 namespace UnityEngine.EventSystems
@@ -91,7 +92,10 @@ namespace UnityEngine.EventSystems
         public static bool Execute<T>(GameObject target, BaseEventData eventData, EventFunction<T> functor) where T : IEventSystemHandler
         {
             var list = Handlers<T>(target);
-            foreach (T h in list) functor(h, eventData);
+            // As in the engine, a handler's exception is logged and the event goes on to the next one.
+            foreach (T h in list)
+                try { functor(h, eventData); }
+                catch (Exception e) { Debug.LogException(e, h as Object); }
             return list.Count > 0;
         }
 
