@@ -72,12 +72,13 @@ static class Program
             case "wait": Wait(Seconds(a, 0, 1f)); break;
             case "click": Click(rest); break;
             case "type": Keyboard.HostType(rest + "\n"); Wait(0.1f); break;
-            case "key":   // keys held together: key LeftShift+W 2
+            case "key":   // keys held together (key LeftShift+W 2), or held down until up over other commands
                 Key[] keys = (a.FirstOrDefault() ?? "").Split('+').Select(k => Enum.TryParse(k, true, out Key key) ? key : Key.None).ToArray();
                 if (keys.Contains(Key.None)) { Console.WriteLine("? key " + rest); break; }
-                foreach (Key k in keys) Keyboard.HostSet(k, true);
-                Wait(Seconds(a, 1, 0.1f));
-                foreach (Key k in keys) Keyboard.HostSet(k, false);
+                bool down = a.ElementAtOrDefault(1) != "up", up = a.ElementAtOrDefault(1) != "down";
+                if (down) foreach (Key k in keys) Keyboard.HostSet(k, true);
+                if (down && up) Wait(Seconds(a, 1, 0.1f));
+                if (up) foreach (Key k in keys) Keyboard.HostSet(k, false);
                 Wait(0.05f);
                 break;
             case "mouse":
@@ -106,7 +107,7 @@ static class Program
                 last = now;
                 Wait(0.1f);
                 break;
-            default: Console.WriteLine("? " + line + "  (screen, click <text>, type <text>, key <Key>[+<Key>] [s], mouse <left|right> [s], look <dx> <dy>, point <x> <y>|<text>, drag <x> <y> [right] [s], wheel <notches>, pause <s>, wait <s>, quit)"); break;
+            default: Console.WriteLine("? " + line + "  (screen, click <text>, type <text>, key <Key>[+<Key>] [s|down|up], mouse <left|right> [s], look <dx> <dy>, point <x> <y>|<text>, drag <x> <y> [right] [s], wheel <notches>, pause <s>, wait <s>, quit)"); break;
         }
         return true;
     }
@@ -166,14 +167,14 @@ static class Program
     }
 
     // The pointer to a screen point (pixels, origin bottom left) or to the middle of the UI object
-    // (a button, or any object by its name) that holds the text; says where it is.
+    // (a button, slider or other UI object, by its label or name) that holds the text; says where it is.
     static void Point(string what, string[] a)
     {
         Vector2 at = new Vector2(Seconds(a, 0, float.NaN), Seconds(a, 1, float.NaN));
         if (float.IsNaN(at.x) || float.IsNaN(at.y))
         {
-            var target = Find(what, Object.FindObjectsByType<RectTransform>(FindObjectsSortMode.None).Select(t => Pressable(t.gameObject) ?? (Component)t)
-                .OrderBy(c => c is RectTransform ? 1 : 0));
+            var target = Find(what, Object.FindObjectsByType<RectTransform>(FindObjectsSortMode.None)
+                .Select(t => t.GetComponents<Component>().FirstOrDefault(c => c is IEventSystemHandler) ?? t).OrderBy(c => c is RectTransform ? 1 : 0));
             if (target == null) { Console.WriteLine("? nothing called " + what); return; }
             at = EventSystem.HostScreenPoint(target.gameObject);
         }
