@@ -53,10 +53,12 @@ namespace PaintHide.Tests
             try { Directory.Delete(Home, true); } catch (IOException) { }
         }
 
-        // What the game reads once per process (mode, room folder, profile store, ban list) is read again,
-        // and the server's rate limits (timed by a clock each test restarts) start afresh.
+        // What the game reads once per process (mode, room folder, profile store, ban list, loaded clothes
+        // prefabs, which the engine's reset destroyed) is read again, and the server's rate limits (timed
+        // by a clock each test restarts) start afresh.
         internal static void ForgetStatics()
         {
+            ((System.Collections.IDictionary)typeof(PaintHide.Player.VestitiGiocatore).GetField("caricati", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
             var moderazione = typeof(Moderazione);
             moderazione.GetField("elenco", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, Activator.CreateInstance(moderazione.GetNestedType("Elenco", BindingFlags.NonPublic | BindingFlags.Public)));
             moderazione.GetField("prossimaLettura", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, 0f);
