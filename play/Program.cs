@@ -35,7 +35,6 @@ static class Program
                 commands.Add("quit");
             }) { IsBackground = true }.Start();
         }
-        Step();   // the first frame, the screen a person sees, comes before any typed command
         while (!EngineHost.HasQuit)
         {
             Step();   // the first frame (Start) runs before any command, as a person sees the screen only then
