@@ -68,7 +68,7 @@ namespace PaintHide.UI
             root = canvasRoot;
             vista = cameraRig != null ? cameraRig.GetComponent<Camera>() : null;
             pennello = player.GetComponent<PaintBrushTool>();
-            cloni = player.GetComponent<CloniGiocatore>();
+            cloni = CloniGiocatore.Di(player);
 
             // I nomi stanno sotto a tutto il resto.
             nomi = UiFactory.CreateRect("Nomi", canvasRoot);

@@ -46,26 +46,29 @@ namespace PaintHide.Tests
         [Fact]
         public void Job22KeysTriggerTheBarAndItsEditFromTheSettingsOutlivesARestart()
         {
-            using var gioco = new Gioco();
-            PlayerNetwork me = gioco.PlaySolo();
-            Keyboard.HostTap(Key.Digit3);   // the third button: paint mode
-            gioco.Wait(0.1f);
-            Assert.Equal(PlayerMode.Paint, me.Modes.Mode);
-
+            using var gioco = JobsPlayTests.Partita(PlayerRole.Hider, RoundPhase.Hiding);
+            PlayerNetwork me = PlayerNetwork.Local;
             Keyboard.HostTap(Key.Escape);
             gioco.Wait(0.1f);
             gioco.Press("Impostazioni");
             gioco.Press("Comandi");
             gioco.Press("Modifica i pulsanti");
             gioco.Press("Pulsante 1");      // in edit mode a click selects, it does not act
-            gioco.Press("Ricomincia");
+            gioco.Press("Clona");
             gioco.Press("Fatto");
             Assert.Contains("Modifica i pulsanti", gioco.Screen);   // back on the settings
+            Keyboard.HostTap(Key.Escape);
+            gioco.Wait(0.1f);
+            gioco.Press("Pulsante 1");      // out of edit mode the slot acts: a clone
+            Assert.True(gioco.Until(() => CloniGiocatore.Di(me).Cloni.Count == 1, 3), gioco.Screen);
+            Keyboard.HostTap(Key.Digit3);   // the third button: paint mode
+            gioco.Wait(0.1f);
+            Assert.Equal(PlayerMode.Paint, me.Modes.Mode);
 
             using var dopo = new Gioco(("PAINTHIDE_HOME", gioco.Home));   // the game again, on the same computer
             dopo.PlaySolo();
-            Assert.Equal(GameAction.ResetPaint, Object.FindFirstObjectByType<ActionBar>()[0].Action);
-            Assert.Contains("Ricomincia", dopo.Screen);
+            Assert.Equal(GameAction.Clona, Object.FindFirstObjectByType<ActionBar>()[0].Action);
+            Assert.Contains("Clona", dopo.Screen);
             Assert.Empty(gioco.Exceptions);
         }
     
