@@ -637,7 +637,7 @@ namespace PaintHide.Game
 
         /// <summary>La mappa che serve adesso: quella della partita, quella scelta
         /// nelle impostazioni prima che cominci, o quella richiesta.</summary>
-        private static int MappaVoluta()
+        public static int MappaVoluta()
         {
             GameRound round = GameRound.Instance;
             // Outside a round, or in the hub, the map chosen from the menu is used. A setting of

@@ -101,8 +101,7 @@ namespace PaintHide.UI
 
             // La mappa: si mostra il lavoro finché quella che serve non si apre subito (mentre si
             // aspetta la mappa lo dice già la barra della partita).
-            GameRound round = GameRound.Instance;
-            int voluta = round == null || round.IsHub || round.Phase == RoundPhase.Lobby ? CaricaMappe.MappaRichiesta : round.CurrentMap;
+            int voluta = CaricaMappe.MappaVoluta();
             bool lavoro = CaricaMappe.AlLavoro && !CaricaMappe.ApribileSubito(voluta)
                           && !(player.Movement != null && player.Movement.InAttesaMappa);
             Scrivi(mappa, lavoro ? CaricaMappe.TestoStato : "");
