@@ -258,7 +258,7 @@ namespace PaintHide.Game
 
         /// <summary>Il capo stanza (o la stanza da sola) fa partire il conto alla rovescia.</summary>
         [Server]
-        public void ServerStartCountdown(RoundSettings richieste)
+        public void ServerStartCountdown(RoundSettings richieste, NetworkConnectionToClient chiede = null)
         {
             if (phase != RoundPhase.Lobby || IsHub || ServerSessioneChiusa) return;
             int mappe = MapCount;
@@ -267,6 +267,7 @@ namespace PaintHide.Game
             if (Presenti.Count() < 2)
             {
                 message = Lingua.N("Servono almeno due giocatori");
+                PaintHideNetworkManager.ServerAvvisa(chiede, message, false);
                 return;
             }
             settings = richieste;

@@ -1132,7 +1132,7 @@ namespace PaintHide.Net
         {
             ServerSegnaAttivita();
             if (roomHost && GameRound.Instance != null)
-                GameRound.Instance.ServerStartCountdown(settings);
+                GameRound.Instance.ServerStartCountdown(settings, connectionToClient);
         }
 
         [Command]

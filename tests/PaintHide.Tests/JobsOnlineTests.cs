@@ -164,6 +164,10 @@ namespace PaintHide.Tests
             gioco.Wait(0.1f);
             gioco.Press("Regole della partita");
             Assert.Contains("Codice della stanza: " + Room.codice, gioco.Screen);
+            // Alone, the host's start is refused, and the server's notice says why.
+            gioco.Press("AVVIA LA PARTITA");
+            Assert.True(gioco.UntilReal(() => gioco.Screen.Contains("Servono almeno due giocatori"), 5), gioco.Screen);
+            Assert.Equal(RoundPhase.Lobby, GameRound.CurrentPhase);
             Assert.Empty(gioco.Exceptions);
         }
 
