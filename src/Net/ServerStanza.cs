@@ -573,8 +573,10 @@ namespace PaintHide.Net
             }
         }
 
-        // La modalità delle partite del processo: PAINTHIDE_MODALITA o -modalita ("spots"), altrimenti la classica.
         private static bool? spots;
+        /// <summary>
+        /// La modalità delle partite del processo: PAINTHIDE_MODALITA o -modalita ("spots"), altrimenti la classica.
+        /// </summary>
         public static bool Spots
         {
             get
