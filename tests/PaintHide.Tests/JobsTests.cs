@@ -14,9 +14,18 @@ namespace PaintHide.Tests
         {
             using var gioco = new Gioco();
             gioco.Wait(0.5f);
-            string screen = gioco.Screen;
-            Assert.Contains("Gioca da solo con i bot", screen);
-            Assert.Contains("Crediti", screen);
+            Assert.Contains("Crediti", gioco.Screen);
+            // A typed name is cleaned as a button saves it; the status line tells why nobody answered.
+            UnityEngine.EventSystems.EventSystem.HostClick(GameObject.Find("Nome"));
+            UnityEngine.InputSystem.Keyboard.HostType(new string('\b', 12) + "  <Mario>  \n");
+            gioco.Wait(0.1f);
+            EngineHost.SetField(PaintHideNetworkManager.Instance, "localPort", (ushort)7974);   // nobody listens there
+            gioco.Press("Entra nella prova sul tuo PC");
+            Assert.True(gioco.UntilReal(() => gioco.Screen.Contains("Server non raggiungibile"), 10), gioco.Screen);
+            Assert.Contains("Gioca da solo con i bot", gioco.Screen);
+
+            using var dopo = new Gioco(("PAINTHIDE_HOME", gioco.Home));   // the game again, on the same computer
+            Assert.Equal("Mario", GameObject.Find("Nome").GetComponent<UnityEngine.UI.InputField>().text);
             Assert.Empty(gioco.Exceptions);
         }
 
