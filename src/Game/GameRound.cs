@@ -250,7 +250,7 @@ namespace PaintHide.Game
                 if (p != null && !p.IsBot && p.connectionToClient != null)
                 {
                     if (chiudi) PaintHideNetworkManager.ServerRimandaAllHub(p.connectionToClient, motivo);
-                    else { p.connectionToClient.Send(new AvvisoServer { testo = motivo }); p.connectionToClient.Send(new TornaAllHub()); }
+                    else { PaintHideNetworkManager.ServerAvvisa(p.connectionToClient, motivo, false); p.connectionToClient.Send(new TornaAllHub()); }
                 }
         }
 

@@ -137,7 +137,7 @@ namespace PaintHide.UI
             chat.SetPaintLayout(player.Modes != null && player.Modes.Mode == PlayerMode.Paint);
             pittura.Mostra(player.Modes != null && player.Modes.Mode == PlayerMode.Paint);
             Tasti();
-            GameInput.Blocked = Scrive || menu.IsOpen || ProfiloAperto || ruota.IsOpen || FinePartita.Aperta;
+            GameInput.Blocked = Scrive || menu.IsOpen || ProfiloAperto || ruota.IsOpen || FinePartita.Aperta || azioni.EditMode;
             Barra();
             azioni.RefreshStates(Attiva, GameActions.Label);
         }
@@ -276,7 +276,6 @@ namespace PaintHide.UI
         /// <summary>A ogni fotogramma: la barra si vede coi pulsanti accesi (o in modifica), gli aiuti con gli aiuti accesi.</summary>
         void Barra()
         {
-            if (azioni.EditMode) GameInput.Blocked = true;
             bool pulsanti = HudLayoutStore.ButtonsVisible || azioni.EditMode;
             if (azioni.gameObject.activeSelf != pulsanti) azioni.gameObject.SetActive(pulsanti);
             bool aiuti = HudLayoutStore.HintsVisible && !azioni.EditMode;
