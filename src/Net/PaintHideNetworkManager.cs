@@ -568,8 +568,8 @@ namespace PaintHide.Net
             {
                 // Lobby tutte piene: meglio fermarsi che rimbalzare.
                 Debug.LogWarning("[PaintHide] Lobby piene: smistato troppe volte di fila, mi fermo");
-                LastError = Lingua.N("Tutte le lobby sono piene: riprova tra poco");
                 Leave();
+                LastError = Lingua.N("Tutte le lobby sono piene: riprova tra poco");
                 ConnectionChanged?.Invoke();
                 return;
             }

@@ -255,6 +255,23 @@ namespace PaintHide.Tests
             finally { Environment.SetEnvironmentVariable("PAINTHIDE_PROVA_INATTIVI", null); }
         }
 
+        // A full lobby (one seat, taken by the console game) and a "lobby2" whose file still says it has room but that
+        // is the same server: the redirects stop after the allowed number, and the menu says why.
+        [Fact]
+        public void Job26RedirectsBetweenFullLobbiesStopWithTheirReason()
+        {
+            using var gioco = new Gioco();
+            gioco.Server(7778, "-modo", "lobby", "-posti", "1");
+            var altro = gioco.Play(0).StandardInput;
+            altro.WriteLine("wait 2");
+            altro.WriteLine("click Entra in locale");
+            Assert.True(gioco.UntilReal(() => Stanze.LeggiLobby().Exists(l => l.nome == "lobby" && l.giocatori == 1), 60), gioco.Output.ToString());
+            Stanze.Scrivi(Stanze.FileLobby("lobby2"), new InfoLobby { nome = "lobby2", porta = 7778, posti = 1, aggiornato = Stanze.Adesso + 60 });
+            Join(gioco, () => gioco.Screen.Contains("Tutte le lobby sono piene"));
+            Assert.False(NetworkClient.active);
+            Assert.Empty(gioco.Exceptions);
+        }
+
         // Two people in the lobby, this client and the console game as its own process: the menu's players
         // page mutes the other's chat here and reports him to the lobby's moderation.
         [Fact]
